@@ -1,0 +1,8 @@
+using System.Text.Json.Nodes;
+
+namespace Seltatra.Tools;
+
+/// <summary>
+/// One player count and when it was seen.
+/// </summary>
+internal sealed record SteamReading(int Players, DateTimeOffset ObservedAt);

@@ -1,0 +1,13 @@
+using Microsoft.Win32;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Net.Http.Headers;
+
+namespace Seltatra.Tools;
+
+/// <summary>
+/// Data handed to the installer to verify Staged, replace Original, and restart.
+/// </summary>
+internal sealed record UpdateInstallRequest(string Original, string Staged, string Sha256, long Size, int ParentId, long ParentStartedTicks, string[] Arguments, string TargetVersion, int TargetBuild);
