@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CubeRadar.Core;
-using CubeRadar.Recipes;
 namespace Seltatra.Tools;
 public readonly record struct CurrencyItemParse(CurrencyParseMode Mode, IReadOnlyList<CurrencyItemChange> Items, int DeclaredCount);
 public sealed record CurrencyObservation(int Item, int Container, long Count, long SeenMs, bool Complete);
@@ -16,7 +15,7 @@ internal sealed class CurrencySession
     internal bool Apply(CurrencyItemParse parsed, bool snapshot, long at)
     {
         // Older updates are rejected; equal timestamps still apply.
-        if (parsed.Mode == CurrencyParseMode.None || at < last)
+        if (parsed.Mode == CurrencyParseMode.Rejected || at < last)
         {
             return false;
         }

@@ -89,7 +89,7 @@ internal sealed class CombatHistory
             {
                 // Writing to a temp file and then moving it means an interrupted save never leaves
                 // a truncated fight.
-                var path=PathFor(f.Id),tmp=path+".tmp";
+                string path=PathFor(f.Id),tmp=path+".tmp";
                 using(var file=File.Create(tmp))using(var gzip=new GZipStream(file,CompressionLevel.Fastest))JsonSerializer.Serialize(gzip,f,Json);
                 File.Move(tmp,path,true);
             }

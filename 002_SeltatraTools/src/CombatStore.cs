@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using CubeRadar.Core.Protocol;
 using CubeRadar.Core;
+using Timer = System.Threading.Timer;
 
 namespace Seltatra.Tools;
 

@@ -3,7 +3,6 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Seltatra.Map;
 using Microsoft.AspNetCore.Http.Features;
 
 namespace Seltatra.Tools;

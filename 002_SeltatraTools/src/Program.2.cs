@@ -1,10 +1,4 @@
-using CubeRadar.Core.Engine;
-using CubeRadar.Core.Model;
-using CubeRadar.Core.Pipeline;
 using CubeRadar.Core;
-using CubeRadar.Core.Ha1.ChatModes;
-using CubeRadar.Core.Ha1.Combats;
-using CubeRadar.Core.Loader;
 using CubeRadar.Core.Protocol;
 using System.IO.Compression;
 using System.Net.Http.Json;

@@ -72,7 +72,7 @@ public sealed class TrackingService : IDisposable
         }
         catch (FormatException) { Settings = new("Elyos", "-y", null, 0); engine.SetOwnFaction("Elyos"); engine.SetNorth("-y"); }
         session = new(OpcodeBook.Load(Path.Combine(root, "config", "opcodes.json")), new DumpOptions());
-        session.Tap = (flow, meta, body) =>
+        session.Tap = (flow, in meta, body) =>
         {
             // The arrival time is translated once per frame, so every tracker below gets the same
             // timestamp.

@@ -34,7 +34,7 @@ public static class SegmentReader
         if (ip is null || tcp is null) return false;
         var t = raw.Timeval;
         // Sub-millisecond time is truncated. For example, 12 s + 345,678 µs gives 12,345 ms.
-        long timeMs = (long)t.Seconds * 1000 + t.MicroSeconds / 1000;
+        long timeMs = (long)t.Seconds * 1000 + (long)t.MicroSeconds / 1000;
         var key = new FlowKey(ip.SourceAddress, tcp.SourcePort, ip.DestinationAddress, tcp.DestinationPort);
         // FIN and RST both mark the end of the flow. The payload is never null, only empty.
         segment = new Segment(timeMs, key, tcp.SequenceNumber, tcp.Synchronize, tcp.Finished || tcp.Reset, tcp.PayloadData ?? Array.Empty<byte>());

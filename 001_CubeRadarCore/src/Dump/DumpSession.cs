@@ -24,7 +24,7 @@ public sealed class DumpSession : IDisposable
     readonly StreamWriter? _markerLog;
     readonly Queue<Marker> _replayMarkers = new();
 
-    public DumpSession(OpcodeBook book, DumpOptions options, string jsonlPath,
+    public DumpSession(OpcodeBook book, DumpOptions options, string? jsonlPath = null,
         string? pcapngPath = null, string? markerLogPath = null)
     {
         _book = book;
