@@ -12,6 +12,6 @@ internal sealed class FactionAccess
         // Older messages are ignored so late traffic cannot undo a newer faction; Unknown changes
         // nothing.
         if (opcode != PlayerMessages.IdentityResponse || at < last || !PlayerMessages.TryParseIdentity(body, true, out CubeRadar.Core.Protocol.PlayerIdentity identity) || identity.Faction == PlayerFaction.Unknown) return;
-        last = at; blocked = identity.Faction == PlayerFaction.Elyos;
+        last = at; blocked = identity.Faction != PlayerFaction.Elyos;
     }
 }
