@@ -32,6 +32,17 @@ internal static class ActivityProtocol
         return p == frame.Length;
     }
 
+    /// <summary>The diagnostic line for a 2913 list: what was read, or where reading stopped.</summary>
+    public static string ExplainList(ReadOnlySpan<byte> frame)
+    {
+        if (TryParseList(frame, out var entries)) return $"{entries.Count} activité(s) lue(s)";
+        int p = 2;
+        if (frame.Length < 3 || !TryReadVarint(frame, ref p, out long count) || count > 4096) return $"Liste d’activités illisible : nombre d’entrées absent ou invalide ({frame.Length} octets)";
+        int read = 0;
+        while (read < count && TryReadEntry(frame, ref p, out _)) read++;
+        return read < count ? $"Liste d’activités refusée : entrée {read + 1} sur {count} illisible" : $"Liste d’activités refusée : {frame.Length - p} octet(s) en trop après {count} entrée(s)";
+    }
+
     public static bool TryParseUpdate(ReadOnlySpan<byte> frame, out TicketReading reading, out int reason, out int gained)
     {
         reading = default; reason = 0; gained = 0;

@@ -20,6 +20,12 @@ public enum PositionKind : byte
 
     /// <summary>0x0E38.</summary>
     Target = 3,
+
+    /// <summary>The own position carried by a zone change (8502).</summary>
+    Beam = 4,
+
+    /// <summary>X and Y of a guided skill's aim (2360); no height.</summary>
+    GuidedSkill = 5,
 }
 
 public readonly record struct PositionFix(uint EntityId, float X, float Y, float Z, PositionKind Kind);
