@@ -1,0 +1,96 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Seltatra.Tools;
+
+namespace Seltatra.Tests.Market;
+
+public sealed class MarketTests
+{
+    sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
+    {
+        public List<string> Seen { get; } = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        { Seen.Add(request.RequestUri!.ToString()); return Task.FromResult(reply(request)); }
+    }
+
+    static HttpResponseMessage Json(string body, HttpStatusCode status = HttpStatusCode.OK) =>
+        new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    static async Task<JsonElement> FallbackCatalog()
+    {
+        using MarketData market = new();
+        MarketResponse catalog = await market.Catalog();
+        Assert.True(catalog.Available);
+        return catalog.Data!.Value;
+    }
+
+    [Fact]
+    public async Task FallbackCatalogueLoads()
+    {
+        JsonElement data = await FallbackCatalog();
+        Assert.Equal(JsonValueKind.Array, data.GetProperty("recipes").ValueKind);
+    }
+
+    // Validate reads serverId and game through CharacterImport, which takes no value of the wrong kind.
+    [Theory]
+    [InlineData("1301", true)]
+    [InlineData("\"1301\"", false)]
+    [InlineData("1301.5", false)]
+    [InlineData("1302", false)]
+    [InlineData("null", false)]
+    public async Task BoardServerIdIsReadStrictly(string serverId, bool accepted)
+    {
+        string game = (await FallbackCatalog()).GetProperty("game").GetRawText();
+        using JsonDocument board = JsonDocument.Parse($"{{\"ok\":true,\"game\":{game},\"serverId\":{serverId},\"quotes\":[]}}");
+        Exception? error = Record.Exception(() => MarketData.Validate(board.RootElement, 1301));
+        Assert.Equal(accepted, error is null);
+        if (!accepted) Assert.IsType<FormatException>(error);
+    }
+
+    [Theory]
+    [InlineData("{\"items\":[{\"id\":8,\"title\":\"Épinglé\",\"publishedAt\":\"2026-12-01T10:00:00Z\"}]}", false)]
+    [InlineData("[]", true)]
+    public async Task NoticesMergeBothFeeds(string pinnedBody, bool stale)
+    {
+        string unpinned = "{\"items\":[{\"id\":7,\"title\":\" Maintenance \",\"publishedAt\":\"2026-12-02T10:00:00Z\"},"
+            + "{\"id\":8,\"title\":\"Épinglé\",\"publishedAt\":\"2026-12-01T10:00:00Z\"},"
+            + "{\"id\":9,\"title\":\"Futur\",\"publishedAt\":\"2026-12-31T10:00:00Z\"},"
+            + "{\"id\":\"10\",\"title\":\"Id texte\",\"publishedAt\":\"2026-12-01T10:00:00Z\"},"
+            + "{\"id\":11,\"title\":\" \",\"publishedAt\":\"2026-12-01T10:00:00Z\"}]}";
+        Answer answer = new(request => request.RequestUri!.ToString() == OfficialNews.Feed("notice", false) ? Json(unpinned)
+            : request.RequestUri.ToString() == OfficialNews.Feed("notice", true) ? Json(pinnedBody) : Json("", HttpStatusCode.NotFound));
+        using ServerStatus status = new(new HttpClient(answer));
+        ServerSnapshot snapshot = await status.ReadAsync(DateTimeOffset.Parse("2026-12-10T00:00:00Z"));
+        Assert.Equal(["Maintenance", "Épinglé"], snapshot.Announcements.Select(n => n.Title));
+        Assert.Equal(stale, snapshot.NoticesStale);
+    }
+
+    [Fact]
+    public async Task WorldBoardIsCachedAndKeptWhenRefreshFails()
+    {
+        string roster = "{\"result\":{\"data\":{\"json\":[{\"serverId\":1301,\"region\":\"eu\",\"race\":1,\"world\":false},"
+            + "{\"serverId\":9001,\"region\":\"eu\",\"race\":1,\"world\":true},{\"serverId\":9002,\"region\":\"na\",\"race\":1,\"world\":true}]}}}";
+        string listings = "{\"result\":{\"data\":[{\"itemId\":5,\"serverId\":9001,\"minPrice\":12.5,\"listings\":3,\"updatedAt\":\""
+            + DateTimeOffset.UtcNow.AddMinutes(-10).ToString("O") + "\"}]}}";
+        bool down = false;
+        Answer answer = new(request => down ? Json("", HttpStatusCode.InternalServerError)
+            : request.RequestUri!.AbsolutePath.EndsWith("market.servers") ? Json(roster) : Json(listings));
+        using MarketData market = new(new HttpClient(answer));
+
+        MarketResponse first = await market.Quotes(1301, market: "world");
+        Assert.True(first.Available && !first.Stale, first.Error);
+        Assert.Equal(9001, first.Data!.Value.GetProperty("worldMarketId").GetInt32());
+        Assert.Equal("12.5", first.Data.Value.GetProperty("records")[0].GetProperty("price").GetString());
+        Assert.Contains("9001", Uri.UnescapeDataString(answer.Seen[^1]));
+
+        Assert.Same(first, await market.Quotes(1301, market: "world"));
+        Assert.Equal(2, answer.Seen.Count);
+
+        down = true;
+        MarketResponse kept = await market.Quotes(1301, true, "world");
+        Assert.True(kept.Available && kept.Stale);
+        Assert.Contains("HTTP 500", kept.Error);
+        Assert.Equal(first.Data.Value.GetRawText(), kept.Data!.Value.GetRawText());
+    }
+}
