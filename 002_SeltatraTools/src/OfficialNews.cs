@@ -28,7 +28,7 @@ internal static class OfficialNews
             if (post.ValueKind != JsonValueKind.Object) continue;
             string? title = Text(post, "title")?.Trim();
             // The link is rebuilt from the numeric id, so a post can never point off the board.
-            // Posts dated after now are dropped, as the Steam fallback does.
+            // Posts dated after now are dropped, as the fallback feed does.
             if (title is not { Length: > 0 and <= 500 }
                 || !post.TryGetProperty("id", out JsonElement id) || id.ValueKind != JsonValueKind.Number
                 || !id.TryGetInt64(out long number) || number <= 0
