@@ -3,6 +3,8 @@ namespace Seltatra.Tools;
 using System.Buffers.Binary;
 
 public sealed record SupplyGroup(int Id, int Tab, long StartMs, long EndMs, long SeenMs, SupplyEntry[] Entries);
+/// <summary>Completed is null while the messages have not told whether the entry is done.</summary>
+public sealed record SupplyEntry(int Id, int Progress, bool? Completed);
 
 internal static class SupplyProtocol
 {
