@@ -31,6 +31,26 @@ internal sealed class CaptureBuilder
         return f;
     }
 
+    /// <summary>A heartbeat frame carrying the server's clock.</summary>
+    public static byte[] Heartbeat(long serverMs)
+    {
+        var body = new byte[8];
+        BinaryPrimitives.WriteInt64LittleEndian(body, serverMs);
+        return Frame(0x0036, body);
+    }
+
+    /// <summary>A bundle frame: u32le raw size, then the frames compressed as one LZ4 block.</summary>
+    public static byte[] Bundle(params byte[][] frames)
+    {
+        var raw = frames.SelectMany(f => f).ToArray();
+        var block = new byte[K4os.Compression.LZ4.LZ4Codec.MaximumOutputSize(raw.Length)];
+        int n = K4os.Compression.LZ4.LZ4Codec.Encode(raw, block);
+        var body = new byte[4 + n];
+        BinaryPrimitives.WriteUInt32LittleEndian(body, (uint)raw.Length);
+        block.AsSpan(0, n).CopyTo(body.AsSpan(4));
+        return Frame(0, body, flag: 1);
+    }
+
     /// <summary>The connection's SYN, so the flow is locked aligned.</summary>
     public CaptureBuilder Syn() { Add(Array.Empty<byte>(), syn: true); seq++; return this; }
 
