@@ -20,6 +20,15 @@ public enum PositionKind : byte
 
     /// <summary>0x0E38.</summary>
     Target = 3,
+
+    /// <summary>The own coordinate in the zone-entry message (0x2136).</summary>
+    Beam = 4,
+
+    /// <summary>A guided skill's aim point: x and y only, z is 0.</summary>
+    GuidedSkill = 5,
+
+    /// <summary>A movement message, see PlayerMessages.TryParsePosition.</summary>
+    Move = 6,
 }
 
 public readonly record struct PositionFix(uint EntityId, float X, float Y, float Z, PositionKind Kind);
