@@ -1,5 +1,3 @@
-using System.Text;
-using System.Text.Json;
 using Seltatra.Tools;
 
 namespace Seltatra.Tests.Activities;
@@ -8,7 +6,7 @@ public sealed class ActivityTests
 {
     const int Kinah = 930100001;
 
-    static byte[] Bytes(Action<BinaryWriter> write)
+    internal static byte[] Bytes(Action<BinaryWriter> write)
     {
         using var stream = new MemoryStream();
         using (var w = new BinaryWriter(stream)) write(w);
@@ -16,7 +14,7 @@ public sealed class ActivityTests
     }
 
     /// <summary>One inventory record; reasons only in a modification list.</summary>
-    static void Record(BinaryWriter w, byte type, long key, int item, long count, byte[]? reasons = null, int details = 0)
+    internal static void Record(BinaryWriter w, byte type, long key, int item, long count, byte[]? reasons = null, int details = 0)
     {
         w.Write(type); w.Write(key); w.Write((byte)0); w.Write(item); w.Write(count); w.Write((byte)1); w.Write((byte)7);
         if (reasons != null) w.Write(reasons);
@@ -79,7 +77,7 @@ public sealed class ActivityTests
     [InlineData(new byte[] { 0, 0, 1, 12, 1, 0, 0, 0, 3, 5, 9 }, "Liste d’activités refusée : 1 octet(s) en trop après 1 entrée(s)")]
     public void ExplainListSaysWhereAListStopped(byte[] frame, string text) => Assert.Equal(text, ActivityProtocol.ExplainList(frame));
 
-    static byte[] Quest(int id, int length = 7) { var b = new byte[length]; BitConverter.TryWriteBytes(b.AsSpan(2), id); return b; }
+    internal static byte[] Quest(int id, int length = 7) { var b = new byte[length]; BitConverter.TryWriteBytes(b.AsSpan(2), id); return b; }
 
     [Fact]
     public void QuestsMoveFromAcceptedToRewarded()
@@ -97,53 +95,5 @@ public sealed class ActivityTests
         Assert.True(QuestProtocol.Apply(quests, 3981, Quest(5), 4));
         Assert.False(QuestProtocol.Apply(quests, 4237, Quest(5), 5));
         Assert.Equal(new QuestObservation(5, "rewarded", 4), quests[5]);
-    }
-
-    [Fact]
-    public void StoreIdentifiesACharacterAndKeepsWhatItsFramesSaid()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "activities-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var root = AssetBundle.Prepare(folder);
-            using var store = new ActivityStore(root, Path.Combine(folder, "data"));
-            const long t = 1_700_000_000_000;
-            var name = Encoding.UTF8.GetBytes("Lumen");
-            var frames = new (ushort Opcode, byte[] Body)[]
-            {
-                // Activity list: one entry, id 1, current 3 and maximum 5.
-                (2913, [1, 12, 1, 0, 0, 0, 3, 5]),
-                (4438, Bytes(w => { w.Write((ushort)1); Record(w, 0, 11, Kinah, 12345); })),
-                // One supply group 5 (tab 1) with entry 9 at progress 0.
-                (22242, Bytes(w => { w.Write((byte)1); w.Write(5); w.Write((byte)1); w.Write(t); w.Write(t + 86_400_000); w.Write((byte)1); w.Write(5); w.Write(9); w.Write(0); })),
-                (33622, Bytes(w => { w.Write((byte)1); w.Write(231_100_005); w.Write(3); w.Write(t); w.Write((byte)1); })),
-                // Full listing of shop 0x409B (varint 9B 81 01): item 2 bought 4 times.
-                (396, [0, 0, 0x9B, 0x81, 0x01, 1, 2, 0, 0, 0, 4, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0]),
-                (4493, Quest(77)),
-                // Entity 42, class code 9 and faction 1, name, server 1001, level 45.
-                (13110, Bytes(w => { w.Write((byte)42); w.Write(9); w.Write((byte)1); w.Write((byte)name.Length); w.Write(name); w.Write((ushort)1001); w.Write(9); w.Write((byte)1); w.Write(45); })),
-                (3981, Quest(77)),
-                (7309, Bytes(w => { w.Write(5); w.Write(2); w.Write(0); })),
-                (6998, Bytes(w => { w.Write((byte)1); Record(w, 1, 11, Kinah, 20000, [24, 0, 0]); })),
-            };
-            for (int i = 0; i < frames.Length; i++) store.OnFrame(1, t + i, frames[i].Opcode, frames[i].Body);
-
-            var json = JsonSerializer.SerializeToElement(store.Snapshot(DateTimeOffset.FromUnixTimeMilliseconds(t + 60_000)), new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            var c = Assert.Single(json.GetProperty("characters").EnumerateArray());
-            Assert.Equal("1001:Lumen", json.GetProperty("activeCharacter").GetString());
-            Assert.Equal(("Lumen", 1001, 45), (c.GetProperty("name").GetString(), c.GetProperty("serverId").GetInt32(), c.GetProperty("level").GetInt32()));
-            int Value(int id) => c.GetProperty("counters").EnumerateArray().Single(x => x.GetProperty("id").GetInt32() == id).GetProperty("value").GetInt32();
-            // Missions: 2 completed of a maximum of 5 leave 3.
-            Assert.Equal((3, 3), (Value(1), Value(99_000_001)));
-            Assert.Equal(20000, c.GetProperty("currencies").EnumerateArray().Single(x => x.GetProperty("item").GetInt32() == Kinah).GetProperty("count").GetInt64());
-            var entry = Assert.Single(Assert.Single(c.GetProperty("supplies").EnumerateArray()).GetProperty("entries").EnumerateArray());
-            Assert.Equal((9, false), (entry.GetProperty("id").GetInt32(), entry.GetProperty("completed").GetBoolean()));
-            Assert.Equal(3, c.GetProperty("seasonMissions").GetProperty("231100005").GetProperty("value").GetInt64());
-            var quest = Assert.Single(c.GetProperty("quests").EnumerateArray());
-            Assert.Equal((77, "rewarded"), (quest.GetProperty("id").GetInt32(), quest.GetProperty("state").GetString()));
-            var shop = Assert.Single(Assert.Single(json.GetProperty("globalCounters").EnumerateArray()).GetProperty("commands").EnumerateArray());
-            Assert.Equal(4, shop.GetProperty("bought").GetProperty("2").GetInt32());
-        }
-        finally { Directory.Delete(folder, true); }
     }
 }

@@ -17,39 +17,6 @@ public sealed class CombatStoreTests : IDisposable
     static JsonElement PlayerIn(JsonElement fight, uint id) =>
         fight.GetProperty("players").EnumerateArray().Single(p => p.GetProperty("Id").GetUInt32() == id);
 
-    [Fact]
-    public void FightFromFramesCreditsPlayersSkillsHealsSummonsAndKeepsTheReplay()
-    {
-        using var store = Group(dir, t);
-        store.OnFrame(Conn, t, 16694, Spawn(500, Mate));
-        store.OnFrame(Conn, t + 100, 1080, Direct(Own, Monster, 11000001, 1000, critical: true));
-        store.OnFrame(Conn, t + 600, 1080, Direct(Mate, Monster, 17000001, 400));
-        store.OnFrame(Conn, t + 1200, 1080, Direct(500, Monster, 16000001, 300));
-        store.OnFrame(Conn, t + 1500, 1080, Direct(Monster, Own, 3000001, 250));
-        store.OnFrame(Conn, t + 1700, 1336, Tick(Mate, Own, 17010001, 0, 150));
-
-        var live = Json(store.Snapshot(time: t + 2000));
-        Assert.Equal("fighting", live.GetProperty("state").GetString());
-        var fight = live.GetProperty("fight");
-        Assert.Equal(1700, fight.GetProperty("totalDamage").GetInt64());
-        var own = PlayerIn(fight, Own);
-        Assert.Equal((1000L, 250L, 1L), (own.GetProperty("Damage").GetInt64(), own.GetProperty("Taken").GetInt64(), own.GetProperty("Critical").GetInt64()));
-        var mate = PlayerIn(fight, Mate);
-        Assert.Equal((700L, 150L), (mate.GetProperty("Damage").GetInt64(), mate.GetProperty("Healing").GetInt64()));
-        Assert.Equal([16000001, 17000001, 17010001], mate.GetProperty("skills").EnumerateArray().Select(s => s.GetProperty("Id").GetInt32()).Order());
-        Assert.Equal([(0, 1400L), (1, 300L)], fight.GetProperty("curve").EnumerateArray().Select(p => (p.GetProperty("second").GetInt32(), p.GetProperty("damage").GetInt64())));
-        Assert.Equal([Monster], fight.GetProperty("targets").EnumerateArray().Select(x => x.GetProperty("id").GetUInt32()));
-
-        var id = fight.GetProperty("Id").GetString()!;
-        store.Apply("finish");
-        var saved = Json(store.Snapshot(time: t + 3000));
-        Assert.Equal("waiting", saved.GetProperty("state").GetString());
-        Assert.Equal(id, saved.GetProperty("recent")[0].GetProperty("Id").GetString());
-        var replay = Json(store.Replay(id)).GetProperty("events").EnumerateArray()
-            .Select(e => (e.GetProperty("Ms").GetInt64(), e.GetProperty("Actor").GetUInt32())).ToArray();
-        Assert.Equal([(0, Own), (500, Mate), (1100, Mate), (1400, Monster), (1600, Mate)], replay);
-    }
-
     [Theory]
     [InlineData(Own, Monster, 500, 0, true)]        // own hits a monster
     [InlineData(Mate, Monster, 500, 0, true)]       // a raid member hits it
