@@ -20,15 +20,16 @@ public delegate void DecodedBundle(in BundleMeta meta);
 /// (ids count from 1 per flow), then the frames it decodes to (source Bundle, one level deeper, path
 /// "b{id}" after the bundle's own path). A bundle body shorter than 5 bytes (raw size plus at least one
 /// block byte) is truncated; a block LZ4 cannot decode is bad; a block that decodes to another size
-/// than the raw size is a size mismatch, and its frames are still cut. Decoded frames are cut from the
+/// than the raw size is a size mismatch, and its frames are still cut (only truncated and bad bundles
+/// are reported not Ok). Decoded frames are cut from the
 /// start; a size under 5 counts as a short frame and ends the bundle, as does a frame running past it.
 /// </para>
 /// <para>
 /// Embedded frames (when scanning): the body of every plain frame is searched for the smallest offset k
 /// from which the rest of the body is exactly a run of one or more complete frames of the same layout,
-/// each with size at least 6 (a plain frame carries a body; a bundle needs at least 10), flag 0 or 1
-/// and an opcode other than 0000 (a body ending in a small count and zeros must not look like a frame),
-/// the last one ending exactly at the body's end. Those frames are cut as above with source Embedded,
+/// the last one ending exactly at the body's end: a plain frame there has flag 0, size at least 6 (it
+/// carries a body) and an opcode other than 0000 (a body ending in a small count and zeros must not look
+/// like a frame); a bundle has flag 1 and size at least 10. Those frames are cut as above with source Embedded,
 /// one level deeper than the host, path "{host seq}" after the host's own path (so "12" or "b3/12");
 /// bundles among them carry HostSeq = the host's seq. Their bodies are searched in turn. Frame seqs
 /// count from 1 per flow in delivery order: a host comes before what it holds.
@@ -215,7 +216,8 @@ public sealed class FrameDecoder
         {
             int size = BinaryPrimitives.ReadUInt16LittleEndian(body[k..]);
             int flag = body[k + 2];
-            run[k] = size >= (flag == 1 ? 10 : 6) && flag <= 1 && (body[k + 3] | body[k + 4]) != 0 && k + size <= n && run[k + size];
+            bool wellFormed = flag == 1 ? size >= 10 : flag == 0 && size >= 6 && (body[k + 3] | body[k + 4]) != 0;
+            run[k] = wellFormed && k + size <= n && run[k + size];
             if (run[k]) start = k;
         }
         if (start < 0) return;

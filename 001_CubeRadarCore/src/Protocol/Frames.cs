@@ -14,7 +14,7 @@ public enum FrameSource : byte
 /// What the decoder knows of one frame besides its body. <see cref="Seq"/> numbers frames per flow
 /// in decoding order; <see cref="Path"/> lists the host frames and bundles it was found in;
 /// <see cref="WireSize"/> is the frame's size as it stood in its container; <see cref="Flag"/> is the
-/// header's flag byte, or -1 for a frame that has none (embedded frames).
+/// header's flag byte, or -1 for a frame that has none.
 /// </summary>
 public readonly record struct FrameMeta(long Seq, FrameSource Source, int Depth, string Path, ushort Opcode, int WireSize, int Flag);
 
