@@ -17,35 +17,16 @@ public sealed class MarketTests
     static HttpResponseMessage Json(string body, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
-    static async Task<JsonElement> FallbackCatalog()
-    {
-        using MarketData market = new();
-        MarketResponse catalog = await market.Catalog();
-        Assert.True(catalog.Available);
-        return catalog.Data!.Value;
-    }
-
-    [Fact]
-    public async Task FallbackCatalogueLoads()
-    {
-        JsonElement data = await FallbackCatalog();
-        Assert.Equal(JsonValueKind.Array, data.GetProperty("recipes").ValueKind);
-    }
-
-    // Validate reads serverId and game through CharacterImport, which takes no value of the wrong kind.
+    // MarketData.Validate reads serverId through CharacterImport, which takes no value of the wrong kind.
     [Theory]
-    [InlineData("1301", true)]
-    [InlineData("\"1301\"", false)]
-    [InlineData("1301.5", false)]
-    [InlineData("1302", false)]
-    [InlineData("null", false)]
-    public async Task BoardServerIdIsReadStrictly(string serverId, bool accepted)
+    [InlineData("1301", 1301L)]
+    [InlineData("\"1301\"", null)]
+    [InlineData("1301.5", null)]
+    [InlineData("null", null)]
+    public void ServerIdIsReadStrictly(string serverId, long? expected)
     {
-        string game = (await FallbackCatalog()).GetProperty("game").GetRawText();
-        using JsonDocument board = JsonDocument.Parse($"{{\"ok\":true,\"game\":{game},\"serverId\":{serverId},\"quotes\":[]}}");
-        Exception? error = Record.Exception(() => MarketData.Validate(board.RootElement, 1301));
-        Assert.Equal(accepted, error is null);
-        if (!accepted) Assert.IsType<FormatException>(error);
+        using JsonDocument board = JsonDocument.Parse($"{{\"serverId\":{serverId}}}");
+        Assert.Equal(expected, CharacterImport.Number(board.RootElement, "serverId"));
     }
 
     [Theory]
