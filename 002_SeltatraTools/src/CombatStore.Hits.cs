@@ -53,10 +53,7 @@ sealed partial class CombatStore
             if (!hostile || deadBosses.Contains(hit.Target) || deadBosses.Contains(hit.Actor) ||
                 hit.Tick && at < lastBossDeathMs + IdleMs)
                 return;
-            active = new() { StartMs = at, LastMs = at, ZoneId = zone, ZoneName = places.FindZone(zone)?.Name,
-                Dungeon = places.FindZone(zone) is { Instance: true } placeZone ? placeZone.Name : null };
-            sampled.Clear();
-            telemetry.Begin(active);
+            OpenFight(at);
         }
         var fight = active;
         var ms = at - fight.StartMs;
@@ -119,6 +116,16 @@ sealed partial class CombatStore
         CapturePosition(hit.Actor, at);
         CapturePosition(hit.Target, at);
         accepted++;
+    }
+
+    /// <summary>A new fight in the current zone, starting now; what was sampled for the last one is dropped.</summary>
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(active))]
+    private void OpenFight(long at)
+    {
+        active = new() { StartMs = at, LastMs = at, ZoneId = zone, ZoneName = places.FindZone(zone)?.Name,
+            Dungeon = places.FindZone(zone) is { Instance: true } placeZone ? placeZone.Name : null };
+        sampled.Clear();
+        telemetry.Begin(active);
     }
 
     /// <summary>

@@ -796,13 +796,7 @@ sealed partial class CombatStore : IDisposable
             at - finished.LastMs >= IdleMs && npcTemplates.TryGetValue(id, out var candidateTemplate) &&
             !finished.Bosses.ContainsKey(candidateTemplate))
             Finish("Boss suivant");
-        if (active == null)
-        {
-            active = new() { StartMs = at, LastMs = at, ZoneId = zone, ZoneName = places.FindZone(zone)?.Name,
-                Dungeon = places.FindZone(zone) is { Instance: true } placeZone ? placeZone.Name : null };
-            sampled.Clear();
-            telemetry.Begin(active);
-        }
+        if (active == null) OpenFight(at);
         // Targets are capped at 200 per fight.
         if (active.Targets.Count < 200) active.Targets[id] = TargetName(id);
         NoteBoss(id);

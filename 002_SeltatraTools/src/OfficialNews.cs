@@ -26,19 +26,16 @@ internal static class OfficialNews
         foreach (JsonElement post in list.EnumerateArray().Take(30))
         {
             if (post.ValueKind != JsonValueKind.Object) continue;
-            string? title = Text(post, "title")?.Trim();
+            string? title = CharacterImport.Text(post, "title")?.Trim();
             // The link is rebuilt from the numeric id, so a post can never point off the board.
             // Posts dated after now are dropped, as the fallback feed does.
             if (title is not { Length: > 0 and <= 500 }
                 || !post.TryGetProperty("id", out JsonElement id) || id.ValueKind != JsonValueKind.Number
                 || !id.TryGetInt64(out long number) || number <= 0
-                || !DateTimeOffset.TryParse(Text(post, "publishedAt"), CultureInfo.InvariantCulture,
+                || !DateTimeOffset.TryParse(CharacterImport.Text(post, "publishedAt"), CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal, out DateTimeOffset published) || published > now) continue;
             items.Add(new(title, $"{Site}/fr/board/{Uri.EscapeDataString(kind)}/{number}", null, published));
         }
         return [.. items.OrderByDescending(i => i.PublishedAt)];
     }
-
-    static string? Text(JsonElement item, string name) =>
-        item.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 }

@@ -75,12 +75,7 @@ public static class PlayerMessages
         int p = 0;
         if (!Wire.TryVarint(b, ref p, out uint id) || id == 0) return false;
         int at = direct ? p : b.Length - 12;
-        if (at < p || at + 12 > b.Length) return false;
-        float x = BinaryPrimitives.ReadSingleLittleEndian(b[at..]);
-        float y = BinaryPrimitives.ReadSingleLittleEndian(b[(at + 4)..]);
-        float z = BinaryPrimitives.ReadSingleLittleEndian(b[(at + 8)..]);
-        if (!PositionMessages.IsWorldPosition(x, y, z)) return false;
-        fix = new(id, x, y, z, PositionKind.Move);
-        return true;
+        // The coordinate may not overlap the id.
+        return at >= p && PositionMessages.TryWorld(b, at, id, PositionKind.Move, out fix);
     }
 }

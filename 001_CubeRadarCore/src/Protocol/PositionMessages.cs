@@ -130,7 +130,7 @@ public static class PositionMessages
         return false;
     }
 
-    static bool TryWorld(ReadOnlySpan<byte> b, int at, uint entity, PositionKind kind, out PositionFix fix)
+    internal static bool TryWorld(ReadOnlySpan<byte> b, int at, uint entity, PositionKind kind, out PositionFix fix)
     {
         fix = default;
         // Catches a negative start as well as a coordinate that would run past the end.

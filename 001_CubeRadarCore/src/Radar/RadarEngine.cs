@@ -150,11 +150,7 @@ public sealed class RadarEngine
             beam = null; ring = null; ringSpread = 0;
         }
         zone = next;
-        if (body.Length < 28) return;
-        float x = BinaryPrimitives.ReadSingleLittleEndian(body[16..]);
-        float y = BinaryPrimitives.ReadSingleLittleEndian(body[20..]);
-        float z = BinaryPrimitives.ReadSingleLittleEndian(body[24..]);
-        if (PositionMessages.IsWorldPosition(x, y, z)) beam = (new(selfId ?? 0, x, y, z, PositionKind.Beam), ms);
+        if (PositionMessages.TryWorld(body, 16, selfId ?? 0, PositionKind.Beam, out var own)) beam = (own, ms);
     }
 
     void Spawn(ObjectSpawn spawn)
