@@ -10,7 +10,7 @@ namespace Seltatra.Tools;
 /// <summary>
 /// The local web server behind the tray icon: data folder, assets, the page and the JSON API.
 /// </summary>
-internal static class ToolsRuntime
+internal static partial class ToolsRuntime
 {
     internal static async Task<int> RunAsync(string[] args, CancellationToken token, Action onReady, Action<string> onError)
     {
