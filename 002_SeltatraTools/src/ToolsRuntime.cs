@@ -12,7 +12,9 @@ namespace Seltatra.Tools;
 /// </summary>
 internal static partial class ToolsRuntime
 {
-    internal static async Task<int> RunAsync(string[] args, CancellationToken token, Action onReady, Action<string> onError)
+    /// <param name="onTracking">Receives the capture service once the server listens; the stand-in
+    /// host feeds a capture file through it.</param>
+    internal static async Task<int> RunAsync(string[] args, CancellationToken token, Action onReady, Action<string> onError, Action<TrackingService>? onTracking = null)
     {
         // EntryPoint has already refused a bad port, so only its default is repeated here.
         var port = int.Parse(Option(args, "--port") ?? "1981");
@@ -37,6 +39,10 @@ internal static partial class ToolsRuntime
         builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port));
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         using var update = new SoftwareUpdate();
+        using var bossClock = new BossReferenceClock();
+        // Nothing is captured until the page starts a capture; the service is disposed after the
+        // server, which is declared after it.
+        using var tracking = new TrackingService(root, data, bossClock);
         await using var app = builder.Build();
         app.Use(async (context, next) =>
         {
@@ -58,6 +64,7 @@ internal static partial class ToolsRuntime
             preferences.Write(next);
             return Results.Ok(preferences.Read());
         });
+        MapTracking(app, tracking, data);
         app.MapGet("/api/update", () => Results.Ok(update.Status));
         app.MapPost("/api/update/check", async () => Results.Ok(await update.Check()));
         app.MapPost("/api/update/download", () => Results.Ok(update.Download()));
@@ -77,6 +84,7 @@ internal static partial class ToolsRuntime
             return 1;
         }
         onReady();
+        onTracking?.Invoke(tracking);
         using (token.Register(app.Lifetime.StopApplication)) await app.WaitForShutdownAsync(CancellationToken.None);
         return 0;
     }

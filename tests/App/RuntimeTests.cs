@@ -18,19 +18,22 @@ public sealed class RuntimeTests
         return port;
     }
 
-    private static async Task<(Task<int> Run, CancellationTokenSource Stop, HttpClient Http)> Start(params string[] extra)
+    internal static Task<(Task<int> Run, CancellationTokenSource Stop, HttpClient Http)> Start(params string[] extra) => Start(null, extra);
+
+    /// <summary>Starts the runtime on a free port; <paramref name="onTracking"/> gets its capture service.</summary>
+    internal static async Task<(Task<int> Run, CancellationTokenSource Stop, HttpClient Http)> Start(Action<TrackingService>? onTracking, params string[] extra)
     {
         var port = FreePort();
         var ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var stop = new CancellationTokenSource();
-        var run = ToolsRuntime.RunAsync(["--port", port.ToString(), .. extra], stop.Token, () => ready.TrySetResult(), m => ready.TrySetException(new Exception(m)));
+        var run = ToolsRuntime.RunAsync(["--port", port.ToString(), .. extra], stop.Token, () => ready.TrySetResult(), m => ready.TrySetException(new Exception(m)), onTracking);
         await Task.WhenAny(ready.Task, run);
         if (!ready.Task.IsCompleted) throw new Exception("Arrêt avant l’écoute : " + await run);
         await ready.Task;
         return (run, stop, new HttpClient { BaseAddress = new($"http://127.0.0.1:{port}/") });
     }
 
-    private static async Task<string?> Error(HttpResponseMessage response)
+    internal static async Task<string?> Error(HttpResponseMessage response)
     {
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString();

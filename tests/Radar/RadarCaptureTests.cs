@@ -27,8 +27,7 @@ public class RadarCaptureTests
         {
             var config = Directory.CreateDirectory(Path.Combine(root, "config")).FullName;
             foreach (var file in Directory.GetFiles(ShippedConfig())) File.Copy(file, Path.Combine(config, Path.GetFileName(file)));
-            // The shipped files name no cube and no spot: the test adds one of each.
-            File.WriteAllText(Path.Combine(config, "cubes.json"), "[9001]");
+            // The shipped files name cube 9001 but no spot: the test adds one.
             File.AppendAllText(Path.Combine(config, "spots.csv"), "7,100120,100010,480\n");
             var cfg = RadarConfig.Load(Path.Combine(config, "radar.json"), Path.Combine(config, "cubes.json"), root);
             var db = Path.Combine(root, "tracking.db");

@@ -44,3 +44,77 @@ async function refreshUpdate() {
 run(update, refreshUpdate);
 update.root.querySelectorAll('[data-post]').forEach(button => button.addEventListener('click', () =>
   run(update, async () => { update.show(await api('POST', button.dataset.post)); await refreshUpdate(); })));
+
+// A form's fields become the JSON body (numbers stay numbers, a "json" field is the whole body);
+// a data-query field goes into the address instead.
+function formBody(form) {
+  const body = {};
+  for (const field of form.elements) {
+    if (!field.name || field.name === form.dataset.query) continue;
+    if (field.name === 'json') {
+      try { return JSON.parse(field.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
+    }
+    if (field.value !== '') body[field.name] = field.type === 'number' ? Number(field.value) : field.value;
+  }
+  return body;
+}
+
+function formUrl(form, url) {
+  const query = new URLSearchParams();
+  for (const field of form.elements) if (field.name && field.value !== '' && (form.dataset.get || field.name === form.dataset.query)) query.set(field.name, field.value);
+  return query.size ? url + '?' + query : url;
+}
+
+// Every form and button with data-post or data-get shows its answer in its own section, then the
+// section reads its state again.
+const refreshers = {};
+function wire(id, refresh) {
+  const part = section(id);
+  refreshers[id] = refresh ? () => run(part, () => refresh(part)) : () => {};
+  part.root.querySelectorAll('form[data-post], form[data-get]').forEach(form => form.addEventListener('submit', event => {
+    event.preventDefault();
+    run(part, async () => {
+      const url = formUrl(form, form.dataset.post || form.dataset.get);
+      part.show(form.dataset.post ? await api('POST', url, formBody(form)) : await api('GET', url));
+      if (form.dataset.post) refreshers[id]();
+    });
+  }));
+  part.root.querySelectorAll('button[data-post], button[data-get]').forEach(button => button.addEventListener('click', () =>
+    run(part, async () => part.show(await api(button.dataset.post ? 'POST' : 'GET', button.dataset.post || button.dataset.get)))));
+  refreshers[id]();
+  return part;
+}
+
+// The capture state is polled; the revision lets the server answer 204 while nothing changed.
+let revision = null;
+const radar = section('radar');
+const activities = wire('activities', async part => {
+  part.show(await api('GET', '/api/activities'));
+  const owner = (await api('GET', '/api/activities/screen')).owner;
+  part.root.querySelector('[data-owner]').textContent = owner || 'aucun personnage';
+  part.root.querySelector('input[name=character]').value = owner || '';
+});
+const capture = wire('capture', async part => {
+  const devices = await api('GET', '/api/capture/devices');
+  const select = part.root.querySelector('select[name=device]');
+  for (const device of devices) select.add(new Option(device.description || device.name, device.name));
+});
+async function pollCapture() {
+  try {
+    const response = await fetch('/api/capture' + (revision === null ? '' : '?since=' + revision));
+    if (response.status === 200) {
+      const data = await response.json();
+      const changed = revision !== null;
+      revision = data.revision;
+      capture.show({ capture: data.state.capture, factionBlocked: data.state.factionBlocked });
+      capture.root.querySelector('[data-blocked]').hidden = !data.state.factionBlocked;
+      radar.show(data.state.snapshot);
+      if (changed) refreshers.activities();
+    }
+  } catch (e) { capture.error(e.message); }
+  setTimeout(pollCapture, 1000);
+}
+pollCapture();
+wire('radar');
+wire('checklist', async part => part.show(await api('GET', '/api/checklist')));
+wire('routines', async part => part.show(await api('GET', '/api/routines')));
