@@ -74,4 +74,28 @@ public sealed class MarketTests
         Assert.Contains("HTTP 500", kept.Error);
         Assert.Equal(first.Data.Value.GetRawText(), kept.Data!.Value.GetRawText());
     }
+
+    [Fact]
+    public async Task CharacterImportKeepsTheLastGoodImportAndTellsItsFaction()
+    {
+        const string Character = "{\"name\":\"Lumen\",\"serverId\":1301,\"serverName\":\"Serveur 1\",\"classId\":\"9\",\"level\":45,\"combatPower\":1200,"
+            + "\"skills\":[],\"cards\":[],\"stats\":[],\"cardsComplete\":true,\"faction\":\"Asmodian\"}";
+        bool down = false;
+        Answer answer = new(request => down ? Json("", HttpStatusCode.BadGateway)
+            : request.RequestUri!.AbsolutePath.EndsWith("/1301/lumen", StringComparison.OrdinalIgnoreCase) ? Json(Character) : Json("", HttpStatusCode.NotFound));
+        using CharacterImport import = new(new HttpClient(answer));
+
+        Assert.Equal("Choisissez un serveur élyséen Europe.", (await import.Read(new("Lumen", 1400))).Error);
+        CharacterImportResult first = await import.Read(new("lumen", 1301));
+        Assert.True(first.Available && !first.Stale, first.Error);
+        Assert.Equal((45, true), (first.Character!.Level, CharacterImport.Blocks(first.Character)));
+        Assert.False(CharacterImport.Blocks(first.Character with { Faction = "Elyos" }));
+        Assert.Null(CharacterImport.Blocks(first.Character with { Faction = "Unknown" }));
+        Assert.Equal("Personnage introuvable sur ce serveur.", (await import.Read(new("Autre", 1301))).Error);
+
+        down = true;
+        CharacterImportResult kept = await import.Read(new("Lumen", 1301));
+        Assert.True(kept.Available && kept.Stale);
+        Assert.Equal(first.Character, kept.Character);
+    }
 }
