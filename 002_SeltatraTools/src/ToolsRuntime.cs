@@ -69,6 +69,7 @@ internal static partial class ToolsRuntime
             context.Response.OnCompleted(() => { app.Lifetime.StopApplication(); return Task.CompletedTask; });
             return Results.Ok(status);
         });
+        MapWebServices(app, root, data);
         try { await app.StartAsync(CancellationToken.None); }
         catch (IOException)
         {

@@ -6,8 +6,9 @@ using Seltatra.Tools;
 
 namespace Seltatra.Tests.App;
 
-// One class, so the tests that start the runtime never share the default data folder at once.
-public sealed class RuntimeTests
+// One class (with RuntimeTests.Web.cs), so the tests that start the runtime or stage an update never
+// share the default data folder at once.
+public sealed partial class RuntimeTests
 {
     private static int FreePort()
     {

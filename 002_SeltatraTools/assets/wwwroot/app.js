@@ -44,3 +44,20 @@ async function refreshUpdate() {
 run(update, refreshUpdate);
 update.root.querySelectorAll('[data-post]').forEach(button => button.addEventListener('click', () =>
   run(update, async () => { update.show(await api('POST', button.dataset.post)); await refreshUpdate(); })));
+
+// The web service sections: each reads its route on load, Actualiser asks for a forced read, and a
+// section with a field (scope or kind) reads again when it changes.
+function webSection(id, path) {
+  const part = section(id);
+  const field = part.root.querySelector('input, select');
+  const load = refresh => run(part, async () =>
+    part.show(await api('GET', path + (field ? encodeURIComponent(field.value) : '') + (refresh ? '?refresh=true' : ''))));
+  part.root.querySelector('[data-refresh]').addEventListener('click', () => load(true));
+  if (field) field.addEventListener('change', () => load(false));
+  load(false);
+}
+webSection('status', '/api/status');
+webSection('news', '/api/news');
+webSection('legion', '/api/legion');
+webSection('population', '/api/population/');
+webSection('analytics', '/api/analytics/');
