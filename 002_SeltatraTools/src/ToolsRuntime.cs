@@ -65,6 +65,7 @@ internal static partial class ToolsRuntime
             return Results.Ok(preferences.Read());
         });
         MapTracking(app, tracking, data);
+        MapMarket(app, tracking, data);
         app.MapGet("/api/update", () => Results.Ok(update.Status));
         app.MapPost("/api/update/check", async () => Results.Ok(await update.Check()));
         app.MapPost("/api/update/download", () => Results.Ok(update.Download()));

@@ -54,28 +54,30 @@ function formBody(form) {
     if (field.name === 'json') {
       try { return JSON.parse(field.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
     }
-    if (field.value !== '') body[field.name] = field.type === 'number' ? Number(field.value) : field.value;
+    if (field.value !== '' && (field.type !== 'checkbox' || field.checked)) body[field.name] = field.type === 'number' ? Number(field.value) : field.value;
   }
   return body;
 }
 
 function formUrl(form, url) {
   const query = new URLSearchParams();
-  for (const field of form.elements) if (field.name && field.value !== '' && (form.dataset.get || field.name === form.dataset.query)) query.set(field.name, field.value);
+  for (const field of form.elements) if (field.name && field.value !== '' && (field.type !== 'checkbox' || field.checked) && (form.dataset.get || field.name === form.dataset.query)) query.set(field.name, field.value);
   return query.size ? url + '?' + query : url;
 }
 
 // Every form and button with data-post or data-get shows its answer in its own section, then the
 // section reads its state again.
 const refreshers = {};
-function wire(id, refresh) {
+function wire(id, refresh, answered) {
   const part = section(id);
   refreshers[id] = refresh ? () => run(part, () => refresh(part)) : () => {};
   part.root.querySelectorAll('form[data-post], form[data-get]').forEach(form => form.addEventListener('submit', event => {
     event.preventDefault();
     run(part, async () => {
       const url = formUrl(form, form.dataset.post || form.dataset.get);
-      part.show(form.dataset.post ? await api('POST', url, formBody(form)) : await api('GET', url));
+      const answer = form.dataset.post ? await api('POST', url, formBody(form)) : await api('GET', url);
+      part.show(answer);
+      if (answered) answered(answer);
       if (form.dataset.post) refreshers[id]();
     });
   }));
@@ -134,3 +136,14 @@ webSection('news', '/api/news');
 webSection('legion', '/api/legion');
 webSection('population', '/api/population/');
 webSection('analytics', '/api/analytics/');
+
+wire('market');
+wire('import');
+wire('atlas');
+// The relayed playlist plays where the browser reads HLS itself; elsewhere its address is shown to
+// open in a player.
+const stream = wire('stream', null, answer => {
+  const video = stream.root.querySelector('video'), link = stream.root.querySelector('[data-playlist]');
+  link.href = answer.url; link.textContent = location.origin + answer.url; link.hidden = false;
+  if (video.canPlayType('application/vnd.apple.mpegurl')) { video.src = answer.url; video.hidden = false; video.play(); }
+});
