@@ -98,4 +98,49 @@ public sealed class MarketTests
         Assert.True(kept.Available && kept.Stale);
         Assert.Equal(first.Character, kept.Character);
     }
+
+    [Fact]
+    public async Task ServerBoardShowsPricesAndKeepsTheLastBoardWhenRefreshFails()
+    {
+        string items = "{\"total\":1,\"items\":[{\"item_key\":101,\"price\":250,\"listings\":4,\"captured_at\":\""
+            + DateTimeOffset.UtcNow.AddMinutes(-5).ToString("O") + "\"}]}";
+        bool down = false;
+        Answer answer = new(request => down ? Json("", HttpStatusCode.InternalServerError)
+            : request.RequestUri!.AbsolutePath == "/api/servers" ? Json("{\"servers\":[{\"region\":\"EU\",\"faction\":\"Elyos\",\"game_server_key\":1301,\"server_id\":7}]}")
+            : Json(items));
+        using MarketData market = new(new HttpClient(answer));
+
+        MarketResponse first = await market.Quotes(1301);
+        Assert.True(first.Available && !first.Stale, first.Error);
+        JsonElement quote = first.Data!.Value.GetProperty("quotes")[0];
+        Assert.Equal((101, "250"), (quote.GetProperty("itemId").GetInt32(), quote.GetProperty("price").GetString()));
+        Assert.Contains("server=7", answer.Seen[^1]);
+
+        down = true;
+        MarketResponse kept = await market.Quotes(1301, true);
+        Assert.True(kept.Available && kept.Stale);
+        Assert.Equal(first.Data.Value.GetRawText(), kept.Data!.Value.GetRawText());
+    }
+
+    [Fact]
+    public async Task AtlasMapIsSavedAndReadBackStaleWithoutTheSite()
+    {
+        string data = Directory.CreateTempSubdirectory("atlas").FullName;
+        string nodes = "/nodes/World_L_A." + new string('a', 32) + ".raw";
+        Answer answer = new(request => request.RequestUri!.AbsolutePath.EndsWith("/version.json")
+            ? Json("{\"more\":{\"nodes\":{\"World_L_A\":\"" + nodes + "\"}}}")
+            : request.RequestUri.AbsolutePath.EndsWith(nodes) ? new(HttpStatusCode.OK) { Content = new ByteArrayContent([216, 51, 7]) } : Json("", HttpStatusCode.NotFound));
+        using (ResourceAtlas atlas = new(data, new HttpClient(answer)))
+        {
+            AtlasResponse read = await atlas.Read("verteron");
+            Assert.True(read.Available && !read.Stale, read.Error);
+            Assert.Equal(Convert.ToBase64String(new byte[] { 216, 51, 7 }), read.Bytes);
+            await Assert.ThrowsAsync<FormatException>(() => atlas.Read("ailleurs"));
+        }
+        using ResourceAtlas offline = new(data, new HttpClient(new Answer(_ => Json("", HttpStatusCode.BadGateway))));
+        AtlasResponse kept = await offline.Read("verteron", true);
+        Assert.True(kept.Available && kept.Stale);
+        Assert.Equal("Catalogue conservé hors connexion.", kept.Error);
+        Directory.Delete(data, true);
+    }
 }
