@@ -65,6 +65,7 @@ internal static partial class ToolsRuntime
             return Results.Ok(preferences.Read());
         });
         MapTracking(app, tracking, data);
+        using var alerts = MapTrackers(app, tracking, preferences, bossClock);
         app.MapGet("/api/update", () => Results.Ok(update.Status));
         app.MapPost("/api/update/check", async () => Results.Ok(await update.Check()));
         app.MapPost("/api/update/download", () => Results.Ok(update.Download()));

@@ -28,7 +28,7 @@ public sealed class TrackingRuntimeTests : IDisposable
         return started;
     }
 
-    static async Task Stop((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) runtime)
+    internal static async Task Stop((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) runtime)
     {
         runtime.Stop.Cancel();
         Assert.Equal(0, await runtime.Run);

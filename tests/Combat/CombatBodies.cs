@@ -27,6 +27,9 @@ internal static class CombatBodies
         [.. V(target), (byte)(heal > 0 ? 11 : 10), .. V(actor), .. V((ulong)skill), .. I32((int)effect), .. V((ulong)amount),
          .. (heal > 0 ? V((ulong)heal) : []), .. I32(skill)];
 
+    /// <summary>568: actor, a byte, skill, two bytes (no position), target, rotation 0.</summary>
+    internal static byte[] Cast(uint actor, uint target, int skill) => [.. V(actor), 0, .. I32(skill), 0, 0, .. V(target), 0, 0, 0, 0];
+
     /// <summary>1165: room, four bytes, entity, server, name.</summary>
     internal static byte[] Seen(uint entity, string name, int server = 1001) =>
         [.. V(1), 0, 0, 0, 0, .. V(entity), .. U16(server), (byte)Encoding.UTF8.GetByteCount(name), .. Encoding.UTF8.GetBytes(name)];

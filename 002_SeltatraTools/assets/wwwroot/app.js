@@ -109,7 +109,7 @@ async function pollCapture() {
       capture.show({ capture: data.state.capture, factionBlocked: data.state.factionBlocked });
       capture.root.querySelector('[data-blocked]').hidden = !data.state.factionBlocked;
       radar.show(data.state.snapshot);
-      if (changed) refreshers.activities();
+      if (changed) ['activities', ...trackers].forEach(id => refreshers[id]());
     }
   } catch (e) { capture.error(e.message); }
   setTimeout(pollCapture, 1000);
@@ -118,3 +118,27 @@ pollCapture();
 wire('radar');
 wire('checklist', async part => part.show(await api('GET', '/api/checklist')));
 wire('routines', async part => part.show(await api('GET', '/api/routines')));
+
+// Each tracker section reads its state again when the capture moves; a section's first form
+// (fight, character, server) stays the question asked.
+const trackers = ['combat', 'alerts', 'farm', 'pets', 'inventory', 'arcana', 'pantheon', 'bosses'];
+for (const id of trackers.filter(id => id !== 'alerts')) wire(id, async part => {
+  const form = part.root.querySelector('form[data-get]');
+  const url = '/api/' + id;
+  part.show(await api('GET', form ? formUrl(form, url) : url));
+});
+
+// The alert settings are one preference holding JSON; the others are kept as they are.
+const alertsKey = 'seltatra-tools-dbm';
+const alerts = wire('alerts', async part => part.show({ voice: await api('GET', '/api/voice'), alerts: await api('GET', '/api/alerts') }));
+const alertSettings = alerts.root.querySelector('form[data-settings]').elements.settings;
+run(alerts, async () => { alertSettings.value = (await api('GET', '/api/preferences'))[alertsKey] || '{"enabled": true, "speech": true, "scope": "all", "volume": 0.3}'; });
+alerts.root.querySelector('form[data-settings]').addEventListener('submit', event => {
+  event.preventDefault();
+  run(alerts, async () => {
+    try { JSON.parse(alertSettings.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
+    const all = await api('GET', '/api/preferences');
+    all[alertsKey] = alertSettings.value;
+    preferencesText.value = JSON.stringify(await api('POST', '/api/preferences', all), null, 2);
+  });
+});
