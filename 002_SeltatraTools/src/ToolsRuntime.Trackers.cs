@@ -55,8 +55,18 @@ internal static partial class ToolsRuntime
         app.MapGet("/api/inventory", () => Results.Ok(tracking.Inventory.Snapshot()));
         app.MapGet("/api/arcana", () => Results.Ok(tracking.Arcanas.Snapshot()));
         app.MapGet("/api/pantheon", (string? character) => Results.Ok(tracking.Pantheon.Snapshot(character, activities.Contains)));
-        // Without a server named, the connected character's one is shown.
-        app.MapGet("/api/bosses", (int? server) => Results.Ok(tracking.Bosses.Snapshot(server ?? activities.CurrentServer, bossClock.UtcNowMs, bossClock.Synchronized, null)));
+        // Without a server named, the connected character's one is shown; the community feed follows
+        // the server last shown, and each reading asks the reference clock for a new sample.
+        int shown = 0;
+        var feed = new BossCommunityFeed(bossClock, () => shown);
+        app.Lifetime.ApplicationStopped.Register(feed.Dispose);
+        app.MapGet("/api/bosses", (int? server) =>
+        {
+            shown = server ?? activities.CurrentServer;
+            feed.Refresh();
+            bossClock.Refresh();
+            return Results.Ok(tracking.Bosses.Snapshot(shown, bossClock.UtcNowMs, bossClock.Synchronized, feed.Snapshot(shown)));
+        });
         app.MapGet("/api/diagnostics/{part}", (string part) => part switch
         {
             "pets" => Results.File(JsonSerializer.SerializeToUtf8Bytes(tracking.Pets.Diagnostics()), "application/json", "pets-diagnostic.json"),
