@@ -143,4 +143,30 @@ public sealed class MarketTests
         Assert.Equal("Catalogue conservé hors connexion.", kept.Error);
         Directory.Delete(data, true);
     }
+
+    [Fact]
+    public async Task BossFeedReadingsReachTheFieldBossesWithAClockSetFromItsDate()
+    {
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        string feedBody = "{\"format\":1,\"server\":1301,\"updated\":" + now + ",\"bosses\":{\"101001\":{\"confirmed\":true,\"state\":\"up\",\"reportedAt\":" + (now - 60) + "}}}";
+        Answer answer = new(request =>
+        {
+            HttpResponseMessage response = request.RequestUri!.AbsolutePath.EndsWith("/1301.json") ? Json(feedBody) : Json("", HttpStatusCode.NotFound);
+            response.Headers.Date = DateTimeOffset.UtcNow;
+            return response;
+        });
+        string dir = Directory.CreateTempSubdirectory("bosses").FullName;
+        using BossReferenceClock clock = new(new HttpClient(answer));
+        using BossCommunityFeed feed = new(clock, () => 1301, new HttpClient(answer), start: false);
+        FieldBossStore bosses = new(AssetBundle.Prepare(dir), Path.Combine(dir, "data"), clock);
+
+        await feed.RefreshAsync(1301);
+        JsonElement snapshot = JsonSerializer.SerializeToElement(bosses.Snapshot(1301, clock.UtcNowMs, clock.Synchronized, feed.Snapshot(1301)), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        Assert.True(snapshot.GetProperty("clockSynchronized").GetBoolean());
+        Assert.True(snapshot.GetProperty("community").GetProperty("active").GetBoolean());
+        JsonElement reading = Assert.Single(snapshot.GetProperty("readings").EnumerateArray());
+        Assert.Equal((1010, 1, true), (reading.GetProperty("map").GetInt32(), reading.GetProperty("slot").GetInt32(), reading.GetProperty("alive").GetBoolean()));
+        Assert.Null(feed.Snapshot(1302));
+        Directory.Delete(dir, true);
+    }
 }
