@@ -9,15 +9,18 @@ internal static partial class ToolsRuntime
     /// <summary>The preference holding the boss alert settings as the JSON that DbmDispatcher.Tick reads.</summary>
     internal const string AlertSettingsKey = "seltatra-tools-dbm";
 
-    /// <summary>Stops the dispatcher before the voice it speaks through.</summary>
-    private sealed class Alerts(DbmDispatcher dispatcher, DbmVoice voice) : IDisposable
+    /// <summary>
+    /// Disposes its parts in order: the dispatcher before the voice it speaks through, and the
+    /// boss feed's timer with them, even when the server never started.
+    /// </summary>
+    private sealed class Parts(params IDisposable[] parts) : IDisposable
     {
-        public void Dispose() { dispatcher.Dispose(); voice.Dispose(); }
+        public void Dispose() { foreach (var part in parts) part.Dispose(); }
     }
 
     /// <summary>
     /// Combat meter, boss alerts and their voice, farm, pets, inventory stock, arcana, pantheon and
-    /// field bosses; the returned alerts are disposed when the server stops.
+    /// field bosses; the returned parts (alerts, voice, boss feed) are disposed when the server stops.
     /// </summary>
     private static IDisposable MapTrackers(WebApplication app, TrackingService tracking, PortablePreferences preferences, BossReferenceClock bossClock)
     {
@@ -59,7 +62,6 @@ internal static partial class ToolsRuntime
         // the server last shown, and each reading asks the reference clock for a new sample.
         int shown = 0;
         var feed = new BossCommunityFeed(bossClock, () => shown);
-        app.Lifetime.ApplicationStopped.Register(feed.Dispose);
         app.MapGet("/api/bosses", (int? server) =>
         {
             shown = server ?? activities.CurrentServer;
@@ -69,12 +71,12 @@ internal static partial class ToolsRuntime
         });
         app.MapGet("/api/diagnostics/{part}", (string part) => part switch
         {
-            "pets" => Results.File(JsonSerializer.SerializeToUtf8Bytes(tracking.Pets.Diagnostics()), "application/json", "pets-diagnostic.json"),
-            "inventory" => Results.File(JsonSerializer.SerializeToUtf8Bytes(tracking.Inventory.Diagnostics()), "application/json", "inventory-diagnostic.json"),
-            "farm" => Results.File(JsonSerializer.SerializeToUtf8Bytes(tracking.Farm.Diagnostics()), "application/json", "farm-diagnostic.json"),
-            "bosses" => Results.File(JsonSerializer.SerializeToUtf8Bytes(tracking.Bosses.Diagnostic()), "application/json", "bosses-diagnostic.json"),
-            _ => Results.NotFound()
-        });
-        return new Alerts(dispatcher, voice);
+            "pets" => tracking.Pets.Diagnostics(),
+            "inventory" => tracking.Inventory.Diagnostics(),
+            "farm" => tracking.Farm.Diagnostics(),
+            "bosses" => tracking.Bosses.Diagnostic(),
+            _ => null
+        } is { } diagnostic ? Results.File(JsonSerializer.SerializeToUtf8Bytes(diagnostic), "application/json", part + "-diagnostic.json") : Results.NotFound());
+        return new Parts(dispatcher, voice, feed);
     }
 }

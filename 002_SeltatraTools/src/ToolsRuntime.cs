@@ -65,7 +65,7 @@ internal static partial class ToolsRuntime
             return Results.Ok(preferences.Read());
         });
         MapTracking(app, tracking, data);
-        using var alerts = MapTrackers(app, tracking, preferences, bossClock);
+        using var trackers = MapTrackers(app, tracking, preferences, bossClock);
         MapMarket(app, tracking, data);
         app.MapGet("/api/update", () => Results.Ok(update.Status));
         app.MapPost("/api/update/check", async () => Results.Ok(await update.Check()));

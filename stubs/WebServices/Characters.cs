@@ -9,7 +9,10 @@ internal static class Characters
 {
     internal static void Map(WebApplication app, Data data) =>
         app.MapGet("/api/characters/{server}/{name}", (int server, string name) => data.Use("characters.json", characters =>
-            (characters[server.ToString()] as JsonArray)?.FirstOrDefault(c => string.Equals((string?)c?["name"], name, StringComparison.OrdinalIgnoreCase)) is JsonObject found
-                ? new JsonObject(found.Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone()))) { ["serverId"] = server }
-                : null));
+        {
+            if ((characters[server.ToString()] as JsonArray)?.FirstOrDefault(c => string.Equals((string?)c?["name"], name, StringComparison.OrdinalIgnoreCase)) is not JsonObject found) return null;
+            var character = found.DeepClone().AsObject();
+            character["serverId"] = server;
+            return character;
+        }));
 }

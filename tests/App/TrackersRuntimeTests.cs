@@ -21,12 +21,8 @@ public sealed class TrackersRuntimeTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    async Task<((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) Runtime, TrackingService Service)> Open()
-    {
-        var service = new TaskCompletionSource<TrackingService>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var runtime = await Start(s => service.TrySetResult(s), "--data", Path.Combine(dir, "data"));
-        return (runtime, await service.Task);
-    }
+    Task<((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) Runtime, TrackingService Service)> Open() =>
+        TrackingRuntimeTests.Open(Path.Combine(dir, "data"));
 
     void Feed(TrackingService service, params byte[][] frames) =>
         Tracking.TrackingServiceTests.Feed(service, new CaptureBuilder().Syn().Frames(frames).Write(Path.Combine(dir, Path.GetRandomFileName())));

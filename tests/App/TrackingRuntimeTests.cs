@@ -20,12 +20,19 @@ public sealed class TrackingRuntimeTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    async Task<(Task<int> Run, CancellationTokenSource Stop, HttpClient Http)> Replay(CaptureBuilder? capture = null)
+    /// <summary>Starts the runtime on <paramref name="data"/> and returns its capture service with it.</summary>
+    internal static async Task<((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) Runtime, TrackingService Service)> Open(string data)
     {
         var service = new TaskCompletionSource<TrackingService>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var started = await Start(s => service.TrySetResult(s), "--data", Path.Combine(dir, "data"));
-        if (capture != null) Feed(await service.Task, capture.Write(Path.Combine(dir, "capture.pcapng")));
-        return started;
+        var runtime = await Start(s => service.TrySetResult(s), "--data", data);
+        return (runtime, await service.Task);
+    }
+
+    async Task<(Task<int> Run, CancellationTokenSource Stop, HttpClient Http)> Replay(CaptureBuilder? capture = null)
+    {
+        var (runtime, service) = await Open(Path.Combine(dir, "data"));
+        if (capture != null) Feed(service, capture.Write(Path.Combine(dir, "capture.pcapng")));
+        return runtime;
     }
 
     internal static async Task Stop((Task<int> Run, CancellationTokenSource Stop, HttpClient Http) runtime)

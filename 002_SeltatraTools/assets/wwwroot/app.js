@@ -15,6 +15,11 @@ function section(id) {
   };
 }
 
+// Text typed by the user as JSON; a refusal carries the page's message.
+function parseJson(text) {
+  try { return JSON.parse(text); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
+}
+
 async function run(part, action) {
   try { part.error(''); await action(); } catch (e) { part.error(e.message); }
 }
@@ -28,8 +33,7 @@ run(preferences, async () => { preferencesText.value = JSON.stringify(await api(
 preferences.root.querySelector('form').addEventListener('submit', event => {
   event.preventDefault();
   run(preferences, async () => {
-    let next;
-    try { next = JSON.parse(preferencesText.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
+    const next = parseJson(preferencesText.value);
     preferencesText.value = JSON.stringify(await api('POST', '/api/preferences', next), null, 2);
   });
 });
@@ -45,23 +49,24 @@ run(update, refreshUpdate);
 update.root.querySelectorAll('[data-post]').forEach(button => button.addEventListener('click', () =>
   run(update, async () => { update.show(await api('POST', button.dataset.post)); await refreshUpdate(); })));
 
+// A field counts when it is named and filled in, and a checkbox only when it is ticked.
+const given = field => field.name && field.value !== '' && (field.type !== 'checkbox' || field.checked);
+
 // A form's fields become the JSON body (numbers stay numbers, a "json" field is the whole body);
 // a data-query field goes into the address instead.
 function formBody(form) {
   const body = {};
   for (const field of form.elements) {
     if (!field.name || field.name === form.dataset.query) continue;
-    if (field.name === 'json') {
-      try { return JSON.parse(field.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
-    }
-    if (field.value !== '' && (field.type !== 'checkbox' || field.checked)) body[field.name] = field.type === 'number' ? Number(field.value) : field.value;
+    if (field.name === 'json') return parseJson(field.value);
+    if (given(field)) body[field.name] = field.type === 'number' ? Number(field.value) : field.value;
   }
   return body;
 }
 
 function formUrl(form, url) {
   const query = new URLSearchParams();
-  for (const field of form.elements) if (field.name && field.value !== '' && (field.type !== 'checkbox' || field.checked) && (form.dataset.get || field.name === form.dataset.query)) query.set(field.name, field.value);
+  for (const field of form.elements) if (given(field) && (form.dataset.get || field.name === form.dataset.query)) query.set(field.name, field.value);
   return query.size ? url + '?' + query : url;
 }
 
@@ -165,7 +170,7 @@ run(alerts, async () => { alertSettings.value = (await api('GET', '/api/preferen
 alerts.root.querySelector('form[data-settings]').addEventListener('submit', event => {
   event.preventDefault();
   run(alerts, async () => {
-    try { JSON.parse(alertSettings.value); } catch { throw new Error('Le texte n’est pas un JSON valide.'); }
+    parseJson(alertSettings.value);
     const all = await api('GET', '/api/preferences');
     all[alertsKey] = alertSettings.value;
     preferencesText.value = JSON.stringify(await api('POST', '/api/preferences', all), null, 2);
