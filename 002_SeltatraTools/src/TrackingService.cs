@@ -30,7 +30,10 @@ public sealed class TrackingService : IDisposable
     internal ArcanaCapture Arcanas { get; }
     internal PantheonStore Pantheon { get; }
     internal FieldBossStore Bosses { get; }
-    internal void SetImportedFactionBlocked(bool blocked) => importedFactionBlocked = blocked;
+    internal void SetImportedFactionBlocked(bool blocked)
+    {
+        if (importedFactionBlocked != blocked) { importedFactionBlocked = blocked; Interlocked.Increment(ref revision); }
+    }
     internal bool FactionBlocked => factionAccess.Blocked || importedFactionBlocked;
     public long Revision => Interlocked.Read(ref revision);
     public Preferences Settings { get; private set; }

@@ -91,6 +91,17 @@ public sealed class MarketTests
         Assert.Equal((45, true), (first.Character!.Level, CharacterImport.Blocks(first.Character)));
         Assert.False(CharacterImport.Blocks(first.Character with { Faction = "Elyos" }));
         Assert.Null(CharacterImport.Blocks(first.Character with { Faction = "Unknown" }));
+        // The capture poll answers only when the revision moves, so each change of the block moves it.
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        using (TrackingService tracking = new(AssetBundle.Prepare(dir), Path.Combine(dir, "data")))
+        {
+            long before = tracking.Revision;
+            tracking.SetImportedFactionBlocked(CharacterImport.Blocks(first.Character)!.Value);
+            Assert.True(tracking.FactionBlocked && tracking.Revision > before);
+            before = tracking.Revision;
+            tracking.SetImportedFactionBlocked(CharacterImport.Blocks(first.Character with { Faction = "Elyos" })!.Value);
+            Assert.True(!tracking.FactionBlocked && tracking.Revision > before);
+        }
         Assert.Equal("Personnage introuvable sur ce serveur.", (await import.Read(new("Autre", 1301))).Error);
 
         down = true;
