@@ -30,8 +30,7 @@ internal static class OfficialNews
             // The link is rebuilt from the numeric id, so a post can never point off the board.
             // Posts dated after now are dropped, as the fallback feed does.
             if (title is not { Length: > 0 and <= 500 }
-                || !post.TryGetProperty("id", out JsonElement id) || id.ValueKind != JsonValueKind.Number
-                || !id.TryGetInt64(out long number) || number <= 0
+                || CharacterImport.Number(post, "id") is not { } number || number <= 0
                 || !DateTimeOffset.TryParse(CharacterImport.Text(post, "publishedAt"), CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal, out DateTimeOffset published) || published > now) continue;
             items.Add(new(title, $"{Site}/fr/board/{Uri.EscapeDataString(kind)}/{number}", null, published));

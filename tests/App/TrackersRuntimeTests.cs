@@ -44,7 +44,7 @@ public sealed class TrackersRuntimeTests : IDisposable
         var live = await http.GetFromJsonAsync<JsonElement>("api/combat");
         Assert.Equal(("fighting", "group"), (live.GetProperty("state").GetString(), live.GetProperty("group").GetString()));
         // The summon's blow is its owner's.
-        var mate = live.GetProperty("fight").GetProperty("players").EnumerateArray().Single(p => p.GetProperty("id").GetUInt32() == Mate);
+        var mate = PlayerIn(live.GetProperty("fight"), Mate);
         Assert.Equal(300, mate.GetProperty("damage").GetInt64());
         var id = live.GetProperty("fight").GetProperty("id").GetString();
         Assert.Equal("waiting", (await Post(http, "api/combat/action", new { action = "finish" })).GetProperty("state").GetString());
