@@ -30,10 +30,14 @@ internal sealed class ActivityStore : IDisposable
         using (var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "config", "activities-global.json"))))
             this.globalIds = doc.RootElement.GetProperty("ids").EnumerateArray().Select(id => id.GetInt32()).ToHashSet();
         // An unreadable saved file is left untouched, and later saves go to
-        // activities-recovered.json instead.
+        // activities-recovered.json instead, which is read back when an earlier session wrote it.
         try { if (File.Exists(this.path)) this.characters = JsonSerializer.Deserialize<Dictionary<string, ActivityCharacter>>(File.ReadAllText(this.path), Json) ?? []; }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
-        { SaveError = "Ancien relevé illisible ; les nouveaux relevés seront enregistrés séparément."; path = Path.Combine(data, "activities-recovered.json"); }
+        {
+            SaveError = "Ancien relevé illisible ; les nouveaux relevés seront enregistrés séparément."; path = Path.Combine(data, "activities-recovered.json");
+            try { if (File.Exists(path)) characters = JsonSerializer.Deserialize<Dictionary<string, ActivityCharacter>>(File.ReadAllText(path), Json) ?? []; }
+            catch (Exception inner) when (inner is IOException or JsonException or UnauthorizedAccessException) { }
+        }
         // Every two seconds is enough for close/restart use without flushing on every incoming game frame.
         timer = new Timer(_ => Flush(), null, 2000, 2000);
     }
@@ -93,11 +97,13 @@ internal sealed class ActivityStore : IDisposable
         {
             if (!flows.TryGetValue(flow, out var state))
             {
-                // Keeps at most 64 flows by dropping one existing entry before adding a new one.
-                if (flows.Count >= 64) flows.Remove(flows.Keys.First());
+                // Keeps at most 64 flows by dropping the one whose last frame is oldest before
+                // adding a new one.
+                if (flows.Count >= 64) flows.Remove(flows.MinBy(f => f.Value.SeenMs).Key);
                 state = new();
                 flows[flow] = state;
             }
+            state.SeenMs = at;
             // The frame is rebuilt with the opcode as two big-endian bytes ahead of the body, the
             // layout the raw parsers and diagnostics take. Parsers given offset 2 skip it.
             byte[] raw = new byte[body.Length + 2];
@@ -547,6 +553,7 @@ internal sealed class ActivityStore : IDisposable
         public long SeasonListMs;
         public TransmutationSnapshot? Transmutation;
         public long SupplyMs;
+        public long SeenMs;
         public bool CurrencyPending;
         public bool Awaiting = true;
         public Dictionary<int, ActivityObservation> Pending = [];

@@ -55,6 +55,8 @@ internal sealed class CurrencySession
                     stacks[item.ItemKey] = item;
                 }
             }
+            // A tracked stack moved to a container or item outside the catalog leaves its old pair.
+            else stacks.Remove(item.ItemKey);
         }
         last = at;
         return true;

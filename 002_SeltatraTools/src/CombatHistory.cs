@@ -43,8 +43,11 @@ internal sealed class CombatHistory
         catch(Exception ex) when(ex is IOException or JsonException or UnauthorizedAccessException)
         {
             Error="Historique illisible : le fichier existant est conservé ; nouveaux combats dans un index séparé.";
-            // Saves now go to a separate index, so the unreadable file is never overwritten.
+            // Saves now go to a separate index, so the unreadable file is never overwritten. The
+            // separate index an earlier session wrote is read back, so its fights stay listed.
             indexPath=Path.Combine(directory,"combats-recovered.json");
+            try{if(File.Exists(indexPath))Items.AddRange(JsonSerializer.Deserialize<CombatIndex>(File.ReadAllText(indexPath),Json)?.Fights?.Where(f=>Valid(f.Id)).DistinctBy(f=>f.Id)??[]);}
+            catch(Exception inner) when(inner is IOException or JsonException or UnauthorizedAccessException){}
         }
     }
     static bool Valid(string id)=>Guid.TryParseExact(id,"N",out _);

@@ -107,6 +107,8 @@ sealed partial class CombatStore : IDisposable
             Finish("Personnage local identifié par le tracker");
             flow = connection;
             own = id;
+            // A local guess is not authoritative, so a later one on this connection may correct it.
+            authoritativeSelf = false;
             zone = observedZones.GetValueOrDefault(connection);
             names.Clear();
             telemetry.Reset();

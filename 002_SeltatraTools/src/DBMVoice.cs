@@ -51,11 +51,15 @@ internal sealed class DbmVoice : IDisposable
     internal DbmVoiceState Status()
     {
         var voice = French();
-        // An error is shown for 10 seconds after it happened, then cleared.
-        if (lastError != null && Environment.TickCount64 - lastErrorAt > 10_000)
-            lastError = null;
-        // A missing French voice overrides any playback error.
-        return new DbmVoiceState(voice != null, voice?.DisplayName, voice == null ? "Aucune voix française Windows installée." : lastError, lastFailedId);
+        // An error is shown for 10 seconds after it happened, then cleared. The worker writes the
+        // error and its time under the same lock, so a fresh error is never cleared by an old time.
+        lock (gate)
+        {
+            if (lastError != null && Environment.TickCount64 - lastErrorAt > 10_000)
+                lastError = null;
+            // A missing French voice overrides any playback error.
+            return new DbmVoiceState(voice != null, voice?.DisplayName, voice == null ? "Aucune voix française Windows installée." : lastError, lastFailedId);
+        }
     }
 
     /// <summary>
@@ -121,9 +125,12 @@ internal sealed class DbmVoice : IDisposable
                     var voice = French();
                     if (voice == null)
                     {
-                        lastError = "Voix française Windows indisponible.";
-                        lastFailedId = item.Id;
-                        lastErrorAt = Environment.TickCount64;
+                        lock (gate)
+                        {
+                            lastError = "Voix française Windows indisponible.";
+                            lastFailedId = item.Id;
+                            lastErrorAt = Environment.TickCount64;
+                        }
                         continue;
                     }
                     using var synth = new SpeechSynthesizer { Voice = voice };
@@ -147,11 +154,15 @@ internal sealed class DbmVoice : IDisposable
                     if (cancel.IsCancellationRequested)
                         continue;
                     // Both a timeout and MediaFailed count as failure.
-                    lastError = completed == finished.Task && await finished.Task ? null : "La lecture vocale Windows a échoué ou expiré.";
-                    if (lastError != null)
+                    var failure = completed == finished.Task && await finished.Task ? null : "La lecture vocale Windows a échoué ou expiré.";
+                    lock (gate)
                     {
-                        lastFailedId = item.Id;
-                        lastErrorAt = Environment.TickCount64;
+                        lastError = failure;
+                        if (lastError != null)
+                        {
+                            lastFailedId = item.Id;
+                            lastErrorAt = Environment.TickCount64;
+                        }
                     }
                 }
                 catch (OperationCanceledException)
@@ -162,9 +173,12 @@ internal sealed class DbmVoice : IDisposable
                     // Failures caused by cancellation are not reported.
                     if (!cancel.IsCancellationRequested)
                     {
-                        lastError = $"Lecture vocale Windows impossible : {ex.GetType().Name}";
-                        lastFailedId = item.Id;
-                        lastErrorAt = Environment.TickCount64;
+                        lock (gate)
+                        {
+                            lastError = $"Lecture vocale Windows impossible : {ex.GetType().Name}";
+                            lastFailedId = item.Id;
+                            lastErrorAt = Environment.TickCount64;
+                        }
                     }
                 }
             }

@@ -26,9 +26,10 @@ internal sealed class FieldBossStore
         var config = configDocument.RootElement;
         maps = System.Text.Json.JsonSerializer.Deserialize<FieldBossMap[]>(config.GetProperty("maps"), json) ?? [];
         try {
-            // Learned ids apply only to maps without a configured id. Each must be in range and
-            // unused by another map. A missing or unreadable file is ignored.
-            var learned = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string,int>>(File.ReadAllText(mapPath), json); for (var i = 0; i < maps.Length; i++) if(maps[i].Id==0||maps[i].Key=="Abyss_Reshanta_A") { var id=learned?.GetValueOrDefault(maps[i].Key)??null; if(id is >=1000 and <=99999 && !maps.Any(m=>m.Id==id.Value&&m.Key!=maps[i].Key)) maps[i]=maps[i] with{Id=id.Value}; } } catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
+            // Learned ids apply only to maps without a configured id. Each must be in the range
+            // Parse accepts (map 20 included) and unused by another map. A missing or unreadable
+            // file is ignored.
+            var learned = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string,int>>(File.ReadAllText(mapPath), json); for (var i = 0; i < maps.Length; i++) if(maps[i].Id==0||maps[i].Key=="Abyss_Reshanta_A") { var id=learned?.GetValueOrDefault(maps[i].Key)??null; if(id is (>=1000 and <=99999) or 20 && !maps.Any(m=>m.Id==id.Value&&m.Key!=maps[i].Key)) maps[i]=maps[i] with{Id=id.Value}; } } catch(Exception ex) when(ex is IOException or System.Text.Json.JsonException){}
         try { readings = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, BossReading>>(File.ReadAllText(path), json) ?? []; } catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException) { }
     }
     internal static bool Parse(ReadOnlySpan<byte> body, out int map, out List<BossReading> values)

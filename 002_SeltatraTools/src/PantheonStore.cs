@@ -33,6 +33,7 @@ internal sealed class PantheonStore
     private readonly Dictionary<int, Flow> flows = [];
     private string? current;
     private string? error;
+    private bool unreadable;
     private Dictionary<string, PantheonReading> characters = [];
 
     internal PantheonStore(string directory)
@@ -46,9 +47,10 @@ internal sealed class PantheonStore
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
-            // Setting error also blocks every later Save, so a file that could not be read is
+            // Setting unreadable blocks every later Save, so a file that could not be read is
             // never overwritten by the empty set.
             error = "Sauvegarde du Panthéon illisible ; le fichier existant est conservé.";
+            unreadable = true;
         }
     }
 
@@ -240,7 +242,7 @@ internal sealed class PantheonStore
 
     private void Save()
     {
-        if (error is not null) return;
+        if (unreadable) return;
         try
         {
             // Writing a temporary file and then replacing keeps the saved file whole if the write
@@ -248,6 +250,7 @@ internal sealed class PantheonStore
             var temporary = path + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(characters, Json));
             File.Move(temporary, path, true);
+            error = null;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

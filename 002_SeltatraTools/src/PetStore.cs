@@ -30,9 +30,10 @@ sealed class PetStore : IDisposable {
     using var doc=JsonDocument.Parse(File.ReadAllText(Path.Combine(root,"config","pets.json"))); catalog=doc.RootElement.Clone();
     ids=catalog.GetProperty("pets").EnumerateArray().Select(p=>p.GetProperty("id").GetInt32()).ToHashSet(); Directory.CreateDirectory(directory); path=Path.Combine(directory,"pets.json");
     // If the old file cannot be read, saves go to a separate file, so the unreadable one is not
-    // overwritten.
+    // overwritten. The separate file an earlier session wrote is read back.
     try{if(File.Exists(path))characters=JsonSerializer.Deserialize<Dictionary<string,PetCharacter>>(File.ReadAllText(path),Json)??[];}
-    catch(Exception e) when(e is IOException or JsonException or UnauthorizedAccessException){path=Path.Combine(directory,"pets-recovered.json");Error="Ancien relevé de familiers illisible ; il est conservé séparément.";}
+    catch(Exception e) when(e is IOException or JsonException or UnauthorizedAccessException){path=Path.Combine(directory,"pets-recovered.json");Error="Ancien relevé de familiers illisible ; il est conservé séparément.";
+      try{if(File.Exists(path))characters=JsonSerializer.Deserialize<Dictionary<string,PetCharacter>>(File.ReadAllText(path),Json)??[];}catch(Exception inner) when(inner is IOException or JsonException or UnauthorizedAccessException){}}
     timer=new(_=>Flush(),null,2000,2000);
   }
   internal long Revision{get{lock(gate)return revision;}} internal JsonElement Catalog=>catalog;

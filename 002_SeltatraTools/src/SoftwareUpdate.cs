@@ -90,9 +90,12 @@ internal sealed class SoftwareUpdate : IDisposable
         try
         {
             // The manifest must not change while a download uses it or a staged file waits for
-            // install.
-            lock (gate) if (status.Phase is "downloading" or "ready" or "installing") return status;
-            Set("checking", "Recherche d’une nouvelle version…");
+            // install. The phase is tested and set under one lock, so a Download cannot start between.
+            lock (gate)
+            {
+                if (status.Phase is "downloading" or "ready" or "installing") return status;
+                Set("checking", "Recherche d’une nouvelle version…");
+            }
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
             using var request = new HttpRequestMessage(HttpMethod.Get, Feed) { Headers = { CacheControl = new() { NoCache = true } } };

@@ -9,7 +9,8 @@ namespace Seltatra.Tools;
 internal static class UpdateTransfer {
     internal static async Task Fetch(HttpClient client, Uri url, string path, long size,
         Action<int> progress, CancellationToken stop, int chunkSize = 4 << 20) {
-        long have = File.Exists(path) ? new FileInfo(path).Length : 0, total = size > 0 ? size : have;
+        // An unknown size (0) is learned from the response, never from a partial file already there.
+        long have = File.Exists(path) ? new FileInfo(path).Length : 0, total = Math.Max(size, 0);
         while (true) {
             if (stop.IsCancellationRequested) throw new OperationCanceledException(stop);
             try {
@@ -28,7 +29,8 @@ internal static class UpdateTransfer {
                 long remaining = total - have;
                 resp.EnsureSuccessStatusCode();
                 if (total <= 0 && resp.Content.Headers.ContentLength > 0) total = resp.Content.Headers.ContentLength.Value;
-                remaining = total - have;
+                // Without a known total the body is read to its end, which completes the file.
+                remaining = total > 0 ? total - have : long.MaxValue;
                 using Stream http = await resp.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
                 using FileStream fs = new(path, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true);
                 byte[] buf = new byte[64 << 10];
@@ -42,6 +44,7 @@ internal static class UpdateTransfer {
                     // For example, 5 MiB of 10 MiB gives 50.
                     if (total > 0) progress((int)(have * 100 / total));
                 }
+                if (total <= 0) { progress(100); return; }
             } catch (Exception ex) when (Retryable(ex)) {
                 // User cancellation still ends the loop, because this delay throws once stop is
                 // cancelled.

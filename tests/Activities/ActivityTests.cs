@@ -70,6 +70,17 @@ public sealed class ActivityTests
         Assert.Equal(CurrencyParseMode.Rejected, CurrencyItemParser.ParseDepotList([0, 0], 3).Mode);
     }
 
+    [Fact]
+    public void CurrencyStackMovedOutOfTheCatalogueNoLongerCountsForItsOldPair()
+    {
+        var session = new CurrencySession();
+        session.Apply(CurrencyItemParser.ParseDepotList(Depot(), 2), true, 1);
+        var moved = Bytes(w => { w.Write((ushort)0); w.Write((byte)1); Record(w, 1, 11, Kinah, 12345, [24, 0, 0]); });
+        moved[25] = 3; // the container byte: kinah in container 3 is outside the catalogue
+        Assert.True(session.Apply(CurrencyItemParser.ParseModificationList(moved, 2), false, 2));
+        Assert.Equal(0, session.Snapshot()[$"{Kinah}:1"].Count);
+    }
+
     [Theory]
     [InlineData(new byte[] { 0, 0, 1, 12, 1, 0, 0, 0, 3, 5 }, "1 activité(s) lue(s)")]
     [InlineData(new byte[] { 0, 0 }, "Liste d’activités illisible : nombre d’entrées absent ou invalide (2 octets)")]

@@ -28,6 +28,9 @@ public sealed partial class RuntimeTests
             Position < Length ? base.ReadAsync(buffer, token) : throw new IOException("Connexion coupée.");
     }
 
+    // A body of unknown length, as a chunked answer has.
+    sealed class Unsized(byte[] bytes) : MemoryStream(bytes) { public override bool CanSeek => false; }
+
     static readonly string[] Classes = ["Gladiator", "Templar", "Assassin", "Ranger", "Sorcerer", "Spiritmaster", "Chanter", "Cleric"];
     static readonly DateTimeOffset T0 = DateTimeOffset.Parse("2026-12-10T10:00:00Z");
 
@@ -59,6 +62,19 @@ public sealed partial class RuntimeTests
             Assert.Equal("L’installation est disponible sur Windows.", Assert.Throws<InvalidOperationException>(() => update.Install([])).Message);
         }
         finally { if (Directory.Exists(UpdateInstaller.StageRoot)) Directory.Delete(UpdateInstaller.StageRoot, true); }
+    }
+
+    [Fact]
+    public async Task UpdateTransfer_OfUnknownSize_ReadsTheWholeBodyOverAnInterruptedFile()
+    {
+        byte[] payload = RandomNumberGenerator.GetBytes(3000);
+        var site = new Site();
+        site.Paths["/seltatra/f"] = _ => new(HttpStatusCode.OK) { Content = new StreamContent(new Unsized(payload)) };
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "f");
+        File.WriteAllBytes(path, payload[..1000]);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await UpdateTransfer.Fetch(site.Client(), new(SoftwareUpdate.Feed, "f"), path, 0, _ => { }, stop.Token);
+        Assert.Equal(payload, File.ReadAllBytes(path));
     }
 
     [Fact]

@@ -26,6 +26,18 @@ public sealed class TrackerTests : IDisposable
         Assert.Contains(maps.EnumerateArray(), m => m.GetProperty("key").GetString() == "World_L_A" && m.GetProperty("id").GetInt32() == BossKind.Field);
     }
 
+    [Fact]
+    public void Pantheon_save_that_fails_once_is_made_by_the_next_reading()
+    {
+        var pantheon = new PantheonStore(dir);
+        var inTheWay = Directory.CreateDirectory(Path.Combine(dir, "pantheon.json.tmp"));
+        pantheon.OnFrame(1, 1000, 0x3336, [], Character);
+        inTheWay.Delete();
+        pantheon.OnFrame(1, 2000, 0xAF8A, [2, 11, 0, 0, 0, 1, 12, 0, 0, 0, 0], Character);
+        var saved = Json(new PantheonStore(dir).Snapshot("1301:alice", _ => true)).GetProperty("setup");
+        Assert.Equal([11, 12], saved.GetProperty("owned").EnumerateArray().Select(x => x.GetInt32()));
+    }
+
     /// <summary>Held readings are adopted only from 0 to 120 000 ms before the identification.</summary>
     [Theory]
     [InlineData(122_000, true)]
