@@ -178,8 +178,10 @@ public sealed class LiveSniffer : IDisposable
             if (_device is null)
             {
                 // The handler is attached before capture starts and detached in CloseDeviceLocked,
-                // so a reopened device never gets it twice.
+                // so a reopened device never gets it twice. The device is kept from here on, so a
+                // failed open or filter is closed by the pass's CloseDevice.
                 device.OnPacketArrival += OnPacketArrival;
+                _device = device;
                 device.Open(new DeviceConfiguration
                 {
                     Mode = DeviceModes.None,
@@ -190,7 +192,6 @@ public sealed class LiveSniffer : IDisposable
                 // matches it.
                 device.Filter = filter;
                 _filter = filter;
-                _device = device;
                 DeviceDescription = Describe(device);
                 device.StartCapture();
             }

@@ -31,8 +31,18 @@ public sealed class DumpSession : IDisposable
         Tracker = new StreamTracker { ScanEmbedded = options.ScanEmbedded };
         // A null path leaves Jsonl null, and every JSONL write below is then skipped.
         if (jsonlPath != null) Jsonl = new JsonlWriter(jsonlPath, book) { WriteHeartbeats = options.WriteHeartbeats };
-        if (pcapngPath != null) Pcap = new PcapNgWriter(pcapngPath, "aion2-cube-radar " + Version);
-        if (markerLogPath != null) _markerLog = new StreamWriter(markerLogPath, append: true) { AutoFlush = true };
+        try
+        {
+            if (pcapngPath != null) Pcap = new PcapNgWriter(pcapngPath, "aion2-cube-radar " + Version);
+            if (markerLogPath != null) _markerLog = new StreamWriter(markerLogPath, append: true) { AutoFlush = true };
+        }
+        catch
+        {
+            // The caller gets no session to dispose, so what was already opened is closed here.
+            Jsonl?.Dispose();
+            Pcap?.Dispose();
+            throw;
+        }
 
         Tracker.OnFrame = OnFrame;
         Tracker.OnBundle = OnBundle;
