@@ -126,8 +126,8 @@ internal sealed class ArcanaCapture
                 var parsed = Parse(body, known);
                 if (parsed.Length > 0)
                 {
-                    // At most 64 pending flows are kept; a new flow evicts one entry.
-                    if (flows.Count >= 64 && !flows.ContainsKey(flow)) flows.Remove(flows.Keys.First());
+                    // At most 64 pending flows are kept; a new flow evicts the one held longest.
+                    if (flows.Count >= 64 && !flows.ContainsKey(flow)) flows.Remove(flows.MinBy(f => f.Value.At).Key);
                     flows[flow] = new() { Pending = parsed, At = at };
                     key = null; name = null; server = 0; seen = 0; cards = Array.Empty<ArcanaCapturedCard>();
                 }

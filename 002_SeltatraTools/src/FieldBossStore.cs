@@ -83,8 +83,8 @@ internal sealed class FieldBossStore
                     if (candidates.Length == 1) { known = candidates[0] with { Id = map }; maps[Array.IndexOf(maps, candidates[0])] = known; try { var tmp=mapPath+".tmp"; File.WriteAllText(tmp,System.Text.Json.JsonSerializer.Serialize(maps.Where(m=>m.Id>0).ToDictionary(m=>m.Key,m=>m.Id),json)); File.Move(tmp,mapPath,true); } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) { error="Identification de carte non sauvegardée : "+ex.Message; } }
                 }
                 if (known is null || slots.Count != known.Bosses.Length || slots.Any(v => v.Slot > known.Bosses.Length)) return;
-                // Keeps at most 64 flows waiting for a server.
-                if (pending.Count >= 64) pending.Remove(pending.Keys.First());
+                // Keeps at most 64 flows waiting for a server, dropping the one waiting longest.
+                if (pending.Count >= 64) pending.Remove(pending.MinBy(p => p.Value.Seen).Key);
                 pending[flow] = (map, slots, at, clock?.UtcNowMs??at);
             }
             // If the status frame already carries a valid server, it is committed in the same

@@ -27,7 +27,7 @@ internal sealed class InventoryStock
     {
         internal string Character;
         internal int Server;
-        internal long SnapshotMs, UpdatedMs;
+        internal long SnapshotMs, UpdatedMs, SeenMs;
         internal bool Complete;
         internal string Name = "";
         internal Dictionary<(int, int), InventoryEntry> Slots = new();
@@ -79,15 +79,16 @@ internal sealed class InventoryStock
         {
             if (opcode == 0x2636) { flows.Remove(connection); if (active == connection) active = null; return; }
             if (opcode != 0x1156 && opcode != 0x1B56 && opcode != 0x3336 && character is null) return;
-            // Tracking is capped at 64 connections by evicting the first key in enumeration order.
-            if (flows.Count >= 64 && !flows.ContainsKey(connection)) flows.Remove(flows.Keys.First());
+            // Tracking is capped at 64 connections by evicting the one whose last frame is oldest.
+            if (flows.Count >= 64 && !flows.ContainsKey(connection)) flows.Remove(flows.MinBy(x => x.Value.SeenMs).Key);
             if (!flows.TryGetValue(connection, out Flow f)) f = flows[connection] = new();
+            f.SeenMs = at;
             if (character is not null && server != 0)
             {
                 bool sameIdentity = f.Character is not null && f.Character == character;
                 // A different character on the same connection gets a fresh flow, so stocks never
                 // mix.
-                if (f.Character is not null && f.Character != character) { f = new(); flows[connection] = f; }
+                if (f.Character is not null && f.Character != character) { f = new() { SeenMs = at }; flows[connection] = f; }
                 f.Character = character; f.Name = name ?? ""; f.Server = server;
                 if (!sameIdentity || opcode == 0x3336 || active is null) active = connection;
             }

@@ -23,6 +23,7 @@ internal sealed class PantheonStore
         public int[]? Owned;
         public int[]? ActiveSlots;
         public long ActiveMs;
+        public long SeenMs;
         public Dictionary<int, int[]> Presets = [];
     }
 
@@ -160,11 +161,11 @@ internal sealed class PantheonStore
 
             if (!flows.TryGetValue(flow, out var state))
             {
-                // At 64 connections, whichever key enumerates first is evicted, not necessarily
-                // the oldest.
-                if (flows.Count >= 64) flows.Remove(flows.Keys.First());
+                // At 64 connections, the one whose last frame is oldest is evicted.
+                if (flows.Count >= 64) flows.Remove(flows.MinBy(f => f.Value.SeenMs).Key);
                 flows[flow] = state = new Flow();
             }
+            state.SeenMs = at;
             if (opcode == 0x3336 && owner is { } identity)
             {
                 // A different character on the same connection discards what was held for the

@@ -88,10 +88,11 @@ sealed class PetStore : IDisposable {
       // At most 16384 bytes are hex-encoded, and Truncated marks a longer body.
       samples.Enqueue(new{Opcode=name,At=at,Flow=flow,Matched=matched,Size=body.Length,Truncated=body.Length>16384,Hex=Convert.ToHexString(body[..Math.Min(body.Length,16384)])});
       if(!matched)return;
-      // With no owner known, readings wait per flow. At most 64 flows and 64 readings per flow are
-      // kept, and a full list clears the queue because it replaces everything before it.
+      // With no owner known, readings wait per flow. At most 64 flows (the one with the oldest last
+      // reading goes first) and 64 readings per flow are kept, and a full list clears the queue
+      // because it replaces everything before it.
       if(owner is {} sure)Apply(sure,at,reading!);
-      else{if(pending.Count>=64&&!pending.ContainsKey(flow))pending.Remove(pending.Keys.First());if(!pending.TryGetValue(flow,out var queue))pending[flow]=queue=[];if(reading!.Kind=="list")queue.Clear();if(queue.Count>=64)queue.RemoveAt(0);queue.Add((at,reading));}
+      else{if(pending.Count>=64&&!pending.ContainsKey(flow))pending.Remove(pending.MinBy(p=>p.Value.Count>0?p.Value[^1].At:0).Key);if(!pending.TryGetValue(flow,out var queue))pending[flow]=queue=[];if(reading!.Kind=="list")queue.Clear();if(queue.Count>=64)queue.RemoveAt(0);queue.Add((at,reading));}
     }
   }
   void ReconcileScopes(Func<string,string?>? scopeFor){
