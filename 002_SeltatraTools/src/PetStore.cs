@@ -92,7 +92,7 @@ sealed class PetStore : IDisposable {
       // reading goes first) and 64 readings per flow are kept, and a full list clears the queue
       // because it replaces everything before it.
       if(owner is {} sure)Apply(sure,at,reading!);
-      else{if(pending.Count>=64&&!pending.ContainsKey(flow))pending.Remove(pending.MinBy(p=>p.Value.Count>0?p.Value[^1].At:0).Key);if(!pending.TryGetValue(flow,out var queue))pending[flow]=queue=[];if(reading!.Kind=="list")queue.Clear();if(queue.Count>=64)queue.RemoveAt(0);queue.Add((at,reading));}
+      else{if(pending.Count>=64&&!pending.ContainsKey(flow))pending.Remove(pending.MinBy(p=>p.Value[^1].At).Key);if(!pending.TryGetValue(flow,out var queue))pending[flow]=queue=[];if(reading!.Kind=="list")queue.Clear();if(queue.Count>=64)queue.RemoveAt(0);queue.Add((at,reading));}
     }
   }
   void ReconcileScopes(Func<string,string?>? scopeFor){
