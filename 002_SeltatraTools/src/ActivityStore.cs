@@ -260,7 +260,7 @@ internal sealed class ActivityStore : IDisposable
                     ? listedCharacter : Get(server, player.Name, state.Account);
                 c.Account = state.Account ?? c.Account;
                 c.Archived = false;
-                c.ClassCode = (int)player.PcId;
+                c.ClassCode = (int)player.ClassCode;
                 c.Faction = (int)player.Faction;
                 if (offset + 9 <= body.Length)
                 {

@@ -540,9 +540,9 @@ sealed partial class CombatStore : IDisposable
     {
         var known = names.GetValueOrDefault(identity.EntityId);
         // An unknown server keeps the previous server only when the name is unchanged. Class
-        // priority is the explicit class, then the class from PcId, then the previous class.
+        // priority is the explicit class, then the class from ClassCode, then the previous class.
         if (server == 0 && known.Name == identity.Name) server = known.Server;
-        var class_ = knownClass ?? CombatCatalog.RosterClass((int)identity.PcId) ?? known.Class;
+        var class_ = knownClass ?? CombatCatalog.RosterClass((int)identity.ClassCode) ?? known.Class;
         // Past 5000 names, new entities are not recorded, while known ones are still updated.
         if (names.Count >= 5000 && !names.ContainsKey(identity.EntityId)) return;
         names[identity.EntityId] = new(identity.Name, class_, server);

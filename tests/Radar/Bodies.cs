@@ -20,10 +20,10 @@ internal static class Bodies
     static byte[] F32(params float[] v) => v.SelectMany(BitConverter.GetBytes).ToArray();
 
     /// <summary>13110 (word = level) or 17718 (word = rank).</summary>
-    public static byte[] Identity(uint id, string name, byte faction, uint word = 0, uint pcId = 5, byte? nameLength = null)
+    public static byte[] Identity(uint id, string name, byte faction, uint word = 0, uint classCode = 5, byte? nameLength = null)
     {
         var n = Encoding.UTF8.GetBytes(name);
-        return Join(Varint(id), new byte[5], [nameLength ?? (byte)n.Length], n, U16(1001), U32(pcId), [faction], U32(word));
+        return Join(Varint(id), new byte[5], [nameLength ?? (byte)n.Length], n, U16(1001), U32(classCode), [faction], U32(word));
     }
 
     public static byte[] Zone(int zone, float x, float y, float z)

@@ -8,7 +8,7 @@ public class MessageTests
     [Fact]
     public void IdentityNeedsEveryByteUpToTheFactionAndReadsTheRankOnlyForOthers()
     {
-        var body = Identity(300, "Aé", 2, word: 7, pcId: 9);
+        var body = Identity(300, "Aé", 2, word: 7, classCode: 9);
         // id 2 bytes, 5, length 1, name 3, server 2, class 4, faction 1.
         int least = 18;
         for (int cut = 0; cut < least; cut++) Assert.False(PlayerMessages.TryParseIdentity(body.AsSpan(0, cut), false, out _));

@@ -127,7 +127,7 @@ public sealed class LiveSniffer : IDisposable
         var pids = GameProcessLocator.FindGameProcessIds();
         var connections = pids.Length == 0 ? new List<GameConnection>() : GameProcessLocator.FindConnections(pids);
 
-        foreach (var c in connections.Where(c => c.RemotePort != 13328))
+        foreach (var c in connections.Where(c => c.RemotePort != StreamTracker.GamePort))
             _extraHosts.Add($"(host {c.RemoteIp} and port {c.RemotePort})");
         string filter = _extraHosts.Count == 0
             ? "tcp port 13328"
@@ -154,7 +154,7 @@ public sealed class LiveSniffer : IDisposable
         // adapter, all others to the adapter that owns the local address.
         LibPcapLiveDevice? target = null;
         // Ordering by a bool descending puts game-port connections first.
-        foreach (var c in connections.OrderByDescending(c => c.RemotePort == 13328))
+        foreach (var c in connections.OrderByDescending(c => c.RemotePort == StreamTracker.GamePort))
         {
             target = IPAddress.IsLoopback(c.RemoteIp) || IPAddress.IsLoopback(c.LocalIp)
                 ? devices.FirstOrDefault(IsLoopback)

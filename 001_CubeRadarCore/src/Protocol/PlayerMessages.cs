@@ -11,10 +11,10 @@ public enum PlayerFaction : byte
 }
 
 /// <summary>
-/// One character as an identity message names it. <see cref="PcId"/> is the class code (blocks of
+/// One character as an identity message names it. <see cref="ClassCode"/> is the class code (blocks of
 /// four from 5); <see cref="RankCode"/> is the PvP rank, which only other players' messages carry.
 /// </summary>
-public readonly record struct PlayerIdentity(uint EntityId, string Name, uint PcId, PlayerFaction Faction, uint? RankCode);
+public readonly record struct PlayerIdentity(uint EntityId, string Name, uint ClassCode, PlayerFaction Faction, uint? RankCode);
 
 /// <summary>The messages that name players, take them out of sight and move them.</summary>
 public static class PlayerMessages
@@ -39,14 +39,14 @@ public static class PlayerMessages
         // The name, the server, the class code and the faction must all fit.
         if (length is < 1 or > 36 || p + length + 7 > b.Length || !Wire.TryName(b.Slice(p, length), out var name)) return false;
         p += length + 2;
-        uint pcId = BinaryPrimitives.ReadUInt32LittleEndian(b[p..]);
+        uint classCode = BinaryPrimitives.ReadUInt32LittleEndian(b[p..]);
         byte faction = b[p + 4];
         if (faction > 2) return false;
         p += 5;
         uint? rank = null;
         // The own body keeps its level in this place, so only another player's word is a rank.
         if (!self && p + 4 <= b.Length && BinaryPrimitives.ReadUInt32LittleEndian(b[p..]) is var code and > 0) rank = code;
-        identity = new(id, name, pcId, (PlayerFaction)faction, rank);
+        identity = new(id, name, classCode, (PlayerFaction)faction, rank);
         return true;
     }
 

@@ -87,10 +87,10 @@ public static class PositionMessages
                 // These five bytes are skipped unread; running past the end is caught by the
                 // length test on the next line.
                 p += 5;
-                if (p >= b.Length || b[p++] != 0x02 || !Wire.TryVarint(b, ref p, out var inner)) return false;
+                if (p >= b.Length || b[p++] != 0x02 || !Wire.TryVarint(b, ref p, out var id)) return false;
                 // The coordinate starts four bytes after the entity id; TryWorld fails if it would
                 // not fit.
-                return TryWorld(b, at: p + 4, entity: inner, kind, out fix);
+                return TryWorld(b, at: p + 4, entity: id, kind, out fix);
             }
 
             case PositionKind.Target:
@@ -114,17 +114,17 @@ public static class PositionMessages
     {
         fix = default;
         // Index where the id varint must end; e.g. a 30-byte record with gap 2 gives 16.
-        int half = b.Length - 12 - gap;
+        int idEnd = b.Length - 12 - gap;
         // Only ids whose varint takes one to three bytes are found.
-        for (int window = 1; window <= 3; window++)
+        for (int width = 1; width <= 3; width++)
         {
-            int recordWindow = half - window;
+            int start = idEnd - width;
             // The byte before a candidate start must not have its high bit set, so the candidate
             // does not begin inside an earlier varint.
-            if (recordWindow < 1 || b[recordWindow - 1] >= 0x80) continue;
-            int p = recordWindow;
+            if (start < 1 || b[start - 1] >= 0x80) continue;
+            int p = start;
             // The varint must end exactly at the gap; otherwise the next width is tried.
-            if (Wire.TryVarint(b, ref p, out uint entity) && p == half)
+            if (Wire.TryVarint(b, ref p, out uint entity) && p == idEnd)
                 return TryWorld(b, at: b.Length - 12, entity, kind, out fix);
         }
         return false;

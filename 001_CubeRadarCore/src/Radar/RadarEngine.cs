@@ -201,10 +201,10 @@ public sealed class RadarEngine
 
     PlayerView View(Seen seen, (PositionFix Fix, long Ms)? own, (double X, double Y) east)
     {
-        var id = seen.Identity;
-        bool? enemy = id.Faction == PlayerFaction.Unknown || ownFaction == PlayerFaction.Unknown ? null : id.Faction != ownFaction;
-        if (!fixes.TryGetValue(id.EntityId, out var at))
-            return new(id.EntityId, id.Name, id.Faction.ToString(), id.RankCode, PvpRanks.Name(id.RankCode), id.RankCode is not null, enemy,
+        var identity = seen.Identity;
+        bool? enemy = identity.Faction == PlayerFaction.Unknown || ownFaction == PlayerFaction.Unknown ? null : identity.Faction != ownFaction;
+        if (!fixes.TryGetValue(identity.EntityId, out var at))
+            return new(identity.EntityId, identity.Name, identity.Faction.ToString(), identity.RankCode, PvpRanks.Name(identity.RankCode), identity.RankCode is not null, enemy,
                 null, null, null, seen.FirstMs, seen.LastMs, null, null, false, null, false, null, "", null);
         long age = now - at.Ms;
         bool stale = age > StaleMs;
@@ -222,7 +222,7 @@ public sealed class RadarEngine
             compass = Points[(int)Math.Floor((bearing.Value + 22.5) / 45) % 8];
             dz = at.Fix.Z - o.Fix.Z;
         }
-        return new(id.EntityId, id.Name, id.Faction.ToString(), id.RankCode, PvpRanks.Name(id.RankCode), id.RankCode is not null, enemy,
+        return new(identity.EntityId, identity.Name, identity.Faction.ToString(), identity.RankCode, PvpRanks.Name(identity.RankCode), identity.RankCode is not null, enemy,
             at.Fix.X, at.Fix.Y, at.Fix.Z, seen.FirstMs, seen.LastMs, at.Ms, age, stale, distance, estimated, bearing, compass, dz);
     }
 }
