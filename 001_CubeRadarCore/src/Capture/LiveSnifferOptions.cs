@@ -1,5 +1,4 @@
 using System.Net;
-using SharpPcap;
 
 namespace CubeRadar.Core.Capture;
 

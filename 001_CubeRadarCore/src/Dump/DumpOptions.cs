@@ -1,6 +1,3 @@
-using CubeRadar.Core.Capture;
-using CubeRadar.Core.Protocol;
-
 namespace CubeRadar.Core.Dump;
 
 /// <summary>

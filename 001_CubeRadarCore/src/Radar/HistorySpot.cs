@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace CubeRadar.Core.Radar;
 
 /// <summary>One remembered spot.</summary>

@@ -1,6 +1,3 @@
-using System.Linq;
-using System.Text.Json.Serialization;
-
 namespace CubeRadar.Core.Radar;
 
 /// <summary>One player as the dashboard sees it.</summary>

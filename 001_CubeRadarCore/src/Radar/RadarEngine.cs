@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.Text.Json;
 using CubeRadar.Core.Protocol;
 
 namespace CubeRadar.Core.Radar;
