@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Seltatra.Tools;
 
 /// <summary>Relevés de diagnostic des compteurs d'activité : charges utiles locales seulement.</summary>

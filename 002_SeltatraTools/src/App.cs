@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CubeRadar.Core;
 namespace Seltatra.Tools;
 public readonly record struct CurrencyItemParse(CurrencyParseMode Mode, IReadOnlyList<CurrencyItemChange> Items, int DeclaredCount);
 public sealed record CurrencyObservation(int Item, int Container, long Count, long SeenMs, bool Complete);

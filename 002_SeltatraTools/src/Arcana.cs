@@ -1,9 +1,5 @@
 using System.Buffers.Binary;
-using System.IO;
-using System.Reflection;
-using System.Text;
 using System.Text.Json;
-using CubeRadar;
 
 namespace Seltatra.Tools;
 internal sealed record ArcanaCapturedLine(string Skill, int Level);

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Seltatra.Tools;
 internal static class AssetBundle
 {

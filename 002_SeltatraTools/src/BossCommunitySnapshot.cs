@@ -1,5 +1,3 @@
-using System.Text.Json;
-using CubeRadar;
 namespace Seltatra.Tools;
 /// <summary>
 /// Error is optional and stays null unless set.

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using CubeRadar.Core.Protocol;
 
 namespace Seltatra.Tools;
 

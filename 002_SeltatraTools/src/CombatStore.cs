@@ -1,8 +1,5 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Text.Json;
 using CubeRadar.Core.Protocol;
-using CubeRadar.Core;
 using Timer = System.Threading.Timer;
 
 namespace Seltatra.Tools;

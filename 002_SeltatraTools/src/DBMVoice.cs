@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Channels;
 using Windows.Media.Core;
 using Windows.Media.Playback;

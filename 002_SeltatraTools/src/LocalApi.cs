@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Http.Features;
-
 namespace Seltatra.Tools;
 
 internal sealed record ImportedGear(

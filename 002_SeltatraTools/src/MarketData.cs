@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
-using System.Net.Http.Headers;
 
 namespace Seltatra.Tools;
 

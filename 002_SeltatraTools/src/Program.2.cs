@@ -1,19 +1,4 @@
-using CubeRadar.Core;
-using CubeRadar.Core.Protocol;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading.Channels;
-using System.Web;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
-using SharpPcap;
-using SharpPcap.LibPcap;
 
 namespace Seltatra.Tools;
 

@@ -1,11 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using CubeRadar.Core;
-using SharpPcap;
-
-
 namespace Seltatra.Tools;
 
 internal sealed record BossPrediction(string Id, uint Actor, int Template, int Skill, string Spell, long DueAt, int IntervalMs, int Samples, int Fights);

@@ -1,9 +1,5 @@
-using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text.Json;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace Seltatra.Tools;

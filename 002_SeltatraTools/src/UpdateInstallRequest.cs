@@ -1,10 +1,3 @@
-using Microsoft.Win32;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Net.Http.Headers;
-
 namespace Seltatra.Tools;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Seltatra.Tests.Support;
 using Seltatra.Tools;
-using static Seltatra.Tests.App.RuntimeTests;
 using static Seltatra.Tests.App.TrackingRuntimeTests;
 using static Seltatra.Tests.Combat.CombatBodies;
 using static Seltatra.Tests.Tracking.TrackingServiceTests;

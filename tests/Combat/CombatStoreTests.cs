@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Seltatra.Tools;
 using static Seltatra.Tests.Combat.CombatBodies;
 
 namespace Seltatra.Tests.Combat;
