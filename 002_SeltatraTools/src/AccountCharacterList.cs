@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
+using System.Text.Unicode;
 
 namespace Seltatra.Tools;
 
@@ -22,7 +23,7 @@ public static class AccountCharacterList
     /// </summary>
     public static List<AccountCharacter> Parse(ReadOnlySpan<byte> frame)
     {
-        var hits = new List<(int Name, int Data, string Value)>();
+        var hits = new List<(int NameAt, int StatsAt, string Name)>();
         // Starts at 2 and stops 60 bytes early so every candidate leaves room for the 60-byte
         // stats block checked below.
         for (var i = 2; i + 60 < frame.Length; i++)
@@ -71,7 +72,7 @@ public static class AccountCharacterList
             var (_, stats, name) = hits[i];
             // A record's fields are read only up to the next character's name, so one fiche never
             // borrows bytes from the next.
-            var limit = i + 1 < hits.Count ? hits[i + 1].Name : frame.Length;
+            var limit = i + 1 < hits.Count ? hits[i + 1].NameAt : frame.Length;
 
             var classCode = (int)BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(stats));
             var faction = frame[stats + 4];
@@ -80,23 +81,23 @@ public static class AccountCharacterList
             // Clamped so a UInt32 above int.MaxValue does not turn negative in the cast.
             var itemLevel = (int)Math.Min((uint)int.MaxValue, BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(stats + 14)));
             var end = stats + 38;
-            var nameLen = frame[end];
+            var legionLength = frame[end];
             string? legionName = null;
             // The guild name is kept only when it is 1 to 40 bytes of valid UTF-8 inside the
             // record; otherwise it stays null.
-            if (nameLen is > 0 and <= 40 && end + 1 + nameLen <= limit && Utf8.IsValid(frame.Slice(end + 1, nameLen)))
+            if (legionLength is > 0 and <= 40 && end + 1 + legionLength <= limit && Utf8.IsValid(frame.Slice(end + 1, legionLength)))
             {
-                legionName = Encoding.UTF8.GetString(frame.Slice(end + 1, nameLen));
+                legionName = Encoding.UTF8.GetString(frame.Slice(end + 1, legionLength));
             }
 
             // A length byte whose name was rejected leaves the date offset unknown, so both dates
             // stay 0.
-            var bareSuffix = nameLen == 0 || legionName is not null;
+            var datesKnown = legionLength == 0 || legionName is not null;
             // Example: stats 100 gives end 138; a 5-byte guild puts the dates at 144.
-            var fields = end + 1 + (legionName is null ? 0 : nameLen);
+            var fields = end + 1 + (legionName is null ? 0 : legionLength);
 
             long lastMs = 0, createdMs = 0;
-            if (bareSuffix && fields + 32 <= limit)
+            if (datesKnown && fields + 32 <= limit)
             {
                 lastMs = Plausible(BinaryPrimitives.ReadUInt64LittleEndian(frame.Slice(fields)));
                 createdMs = Plausible(BinaryPrimitives.ReadUInt64LittleEndian(frame.Slice(fields + 24)));
@@ -111,14 +112,14 @@ public static class AccountCharacterList
             for (var p = fields + 32; p + 20 <= limit; p++)
             {
                 var candidate = BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(p));
-                var port = BinaryPrimitives.ReadUInt16LittleEndian(frame.Slice(p + 6));
+                var server = BinaryPrimitives.ReadUInt16LittleEndian(frame.Slice(p + 6));
                 if (candidate > 0 && candidate < 100_000_000 && frame[p + 4] == 0 && frame[p + 5] == 0
-                    && port is >= 1001 and <= 2999
+                    && server is >= 1001 and <= 2999
                     && BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(p + 8)) == 0
                     && Plausible(BinaryPrimitives.ReadUInt64LittleEndian(frame.Slice(p + 12))) > 0)
                 {
                     characterId = (int)candidate;
-                    serverId = port;
+                    serverId = server;
                     break;
                 }
             }
@@ -164,10 +165,5 @@ public static class AccountCharacterList
 
         name = text;
         return true;
-    }
-
-    private static class Utf8
-    {
-        public static bool IsValid(ReadOnlySpan<byte> bytes) => System.Text.Unicode.Utf8.IsValid(bytes);
     }
 }

@@ -18,7 +18,7 @@ internal sealed class ActivityStore : IDisposable
     private readonly Timer timer;
     private bool dirty;
     private string? current;
-    private long activeFlow;
+    private long activeAt;
     private string? screenError;
     internal string? SaveError { get; private set; }
 
@@ -55,7 +55,7 @@ internal sealed class ActivityStore : IDisposable
         return value;
     }
     internal static DateTimeOffset NextReset(DateTimeOffset now, bool weekly = false)
-    { var last = LastReset(now, weekly); return last.AddDays(weekly ? 7 : 1); }
+    => LastReset(now, weekly).AddDays(weekly ? 7 : 1);
     internal bool Contains(string key) { lock (gate) return characters.TryGetValue(key, out var value) && !value.Archived; }
     internal string ServerFor(string key) { lock (gate) return characters.TryGetValue(key, out var value) ? ServerKey(value) : throw new FormatException("Personnage inconnu."); }
     internal object Diagnostic() { lock (gate) return diagnostics.Export(Snapshot()); }
@@ -84,13 +84,13 @@ internal sealed class ActivityStore : IDisposable
     }
 
     internal void ResetSessions()
-    { lock (gate) { flows.Clear(); current = null; activeFlow = 0; } }
+    { lock (gate) { flows.Clear(); current = null; activeAt = 0; } }
 
     internal void OnFrame(int flow, long at, ushort opcode, ReadOnlySpan<byte> body)
     {
         // Frames with any other opcode are dropped before taking the lock.
         if (opcode != 396 && opcode != 908 && opcode != 2913 && opcode != 3169 && opcode != 3981 && opcode != 4237 &&
-            opcode != 4438 && opcode != 4493 && opcode != 6998 && opcode != 7309 && opcode != 9443 && opcode != 9782 && opcode != 13110 &&
+            opcode != 4438 && opcode != 4493 && opcode != 6998 && opcode != 7309 && opcode != 9443 && opcode != 9782 && opcode != PlayerMessages.IdentityResponse &&
             opcode != 15331 && opcode != 16098 && opcode != 22242 && opcode != 33622 &&
             opcode != 33878 && opcode != 36438 && opcode != 36694 && opcode != 36749) return;
         lock (gate)
@@ -141,11 +141,11 @@ internal sealed class ActivityStore : IDisposable
                 // Keeps what the flow has buffered when a character list arrives while the flow is
                 // still waiting and its pending session began at most 120 s earlier (at -
                 // PendingMs ≤ 120000). Any other character list starts the flow from scratch.
-                var authentifiedRefresh = state.Awaiting && (state.Pending.Count > 0 || state.SeasonListMs > 0 || state.SeasonMissions.Count > 0) && at >= state.PendingMs && at - state.PendingMs <= 120000;
+                var keepBuffered = state.Awaiting && (state.Pending.Count > 0 || state.SeasonListMs > 0 || state.SeasonMissions.Count > 0) && at >= state.PendingMs && at - state.PendingMs <= 120000;
                 if (current == state.Character) current = null;
                 state.Character = null;
                 state.Awaiting = true;
-                if (!authentifiedRefresh)
+                if (!keepBuffered)
                 {
                     state.Pending.Clear();
                     state.PendingMs = at;
@@ -153,7 +153,7 @@ internal sealed class ActivityStore : IDisposable
                     state.CommandFrames.Clear();
                     state.Transmutation = null;
                 }
-                if (!authentifiedRefresh)
+                if (!keepBuffered)
                 {
                     state.SeasonMissions.Clear();
                     state.SeasonListMs = 0;
@@ -241,7 +241,7 @@ internal sealed class ActivityStore : IDisposable
                 }
                 else if (body.Length <= 4096 && state.QuestFrames.Count < 128) state.QuestFrames.Add((opcode, at, body.ToArray()));
             }
-            else if (opcode == 13110)
+            else if (opcode == PlayerMessages.IdentityResponse)
             {
                 if (!PlayerMessages.TryParseIdentity(body, true, out var player)) return;
                 int offset = 0;
@@ -302,8 +302,8 @@ internal sealed class ActivityStore : IDisposable
                     state.Awaiting = false;
                 }
                 // The most recently identified flow becomes the active character. An identity
-                // frame older than activeFlow leaves current unchanged.
-                if (at >= activeFlow) { current = c.Key; activeFlow = at; }
+                // frame older than activeAt leaves current unchanged.
+                if (at >= activeAt) { current = c.Key; activeAt = at; }
                 dirty = true;
             }
             else if (opcode == 2913)
@@ -356,8 +356,8 @@ internal sealed class ActivityStore : IDisposable
         // Only faction 1 characters receive crafting quotas. Each quota is replaced only by a
         // snapshot at least as recent.
         if (owner.Faction != 1) return;
-        var server = TransmutationProtocol.Quota(snapshot.Server, 31070001, 16, snapshot.SeenMs);
-        var character = TransmutationProtocol.Quota(snapshot.Character, 31070002, 4, snapshot.SeenMs);
+        var server = TransmutationProtocol.Quota(snapshot.Server, TransmutationProtocol.ServerOdRecipe, 16, snapshot.SeenMs);
+        var character = TransmutationProtocol.Quota(snapshot.Character, TransmutationProtocol.CharacterOdRecipe, 4, snapshot.SeenMs);
         if (owner.ServerOdCraft is null || owner.ServerOdCraft.SeenMs <= snapshot.SeenMs) owner.ServerOdCraft = server;
         if (owner.CharacterOdCraft is null || owner.CharacterOdCraft.SeenMs <= snapshot.SeenMs) owner.CharacterOdCraft = character;
         dirty = true;
@@ -480,10 +480,10 @@ internal sealed class ActivityStore : IDisposable
         var weekStart = LastReset(now, true).ToUnixTimeMilliseconds();
         // A reading expires once a reset has passed since it was seen. Counter 99000003 also
         // expires when its own TimeMs has passed.
-        var expired = seen is not null && (d.Group == "daily" && seen.SeenMs < dayStart || d.Group == "weekly" && seen.SeenMs < weekStart || d.Id == 99000003 && seen.Value.TimeMs > 0 && seen.Value.TimeMs <= now.ToUnixTimeMilliseconds());
+        var expired = seen is not null && (d.Group == "daily" && seen.SeenMs < dayStart || d.Group == "weekly" && seen.SeenMs < weekStart || d.Id == ActivityProtocol.ShopOdyleId && seen.Value.TimeMs > 0 && seen.Value.TimeMs <= now.ToUnixTimeMilliseconds());
         // Membership comes from counter 99000002. It is active while that counter's TimeMs is
         // still in the future, and null when the counter was never seen.
-        var premium = source.Counters.GetValueOrDefault(99000002) is { } membership ? membership.Value.TimeMs > now.ToUnixTimeMilliseconds() : default(bool?);
+        var premium = source.Counters.GetValueOrDefault(ActivityProtocol.PremiumId) is { } membership ? membership.Value.TimeMs > now.ToUnixTimeMilliseconds() : default(bool?);
         // With Maximum 5 and PremiumMaximum 8, a membership gives 8 and no membership gives 5. An
         // unknown membership state gives null, since the limit can't be told. When PremiumMaximum
         // is not above Maximum the base value applies either way, and a Maximum of 0 or less
@@ -492,7 +492,7 @@ internal sealed class ActivityStore : IDisposable
         var bonus = d.Mode == "experience" ? seen?.Value.Bonus : seen?.Value.Count;
         // Counter 99000003 only counts when its value lies within 0..max. An unknown maximum makes
         // it invalid.
-        var valid = seen is not null && (d.Id != 99000003 || (bonus is >= 0 && max is not null && bonus <= max));
+        var valid = seen is not null && (d.Id != ActivityProtocol.ShopOdyleId || (bonus is >= 0 && max is not null && bonus <= max));
         // For "completed" and "experience" modes, remaining is the maximum minus what was done,
         // floored at 0 (5 − 7 gives 0). Other modes report the observed count as is.
         var remaining = valid ? d.Mode is "completed" or "experience" ? Math.Max(0, (max ?? d.Maximum) - (bonus ?? 0)) : seen!.Value.Count : default(int?);

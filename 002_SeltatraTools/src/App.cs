@@ -96,14 +96,14 @@ internal sealed class DbmDispatcher : IDisposable
         var root = document.RootElement;
         // Speech is on only when not blocked and the settings are a JSON object; a missing
         // "enabled" or "speech" counts as on, and only a literal false turns it off.
-        var options = !blocked && root.ValueKind == JsonValueKind.Object && (!root.TryGetProperty("enabled", out var master) || master.ValueKind != JsonValueKind.False) && (!root.TryGetProperty("speech", out var active) || active.ValueKind != JsonValueKind.False);
-        setFight?.Invoke(options ? current : null);
+        var speechOn = !blocked && root.ValueKind == JsonValueKind.Object && (!root.TryGetProperty("enabled", out var master) || master.ValueKind != JsonValueKind.False) && (!root.TryGetProperty("speech", out var active) || active.ValueKind != JsonValueKind.False);
+        setFight?.Invoke(speechOn ? current : null);
         if (current != fight)
         {
             fight = current;
             seen.Clear();
         }
-        if (!options)
+        if (!speechOn)
         {
             enabled = false;
             return;

@@ -37,9 +37,9 @@ internal sealed class ChecklistStore
             {
                 UpdatedMs = i.UpdatedMs == 0 ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : i.UpdatedMs
             }).ToList();
-            var tmp0 = path + ".tmp";
-            File.WriteAllText(tmp0, JsonSerializer.Serialize(items));
-            File.Move(tmp0, path, overwrite: true);
+            var tmp = path + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(items));
+            File.Move(tmp, path, overwrite: true);
         }
     }
 

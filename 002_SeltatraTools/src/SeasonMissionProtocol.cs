@@ -51,7 +51,7 @@ internal static class SeasonMissionProtocol
                 long ms = BinaryPrimitives.ReadInt64LittleEndian(r[8..]);
                 // A bad time or a repeated mission id rejects the whole packet, and rows stays
                 // empty. Records that are not missions are skipped but still consumed.
-                if (ms < 0 || ms > 4_102_444_800_000 || !output.TryAdd((int)id, new((long)BinaryPrimitives.ReadUInt32LittleEndian(r[4..]), r[16], ms, at))) return false;
+                if (ms < 0 || ms > 4_102_444_800_000 || !output.TryAdd((int)id, new(BinaryPrimitives.ReadUInt32LittleEndian(r[4..]), r[16], ms, at))) return false;
             }
             p += 17;
         }

@@ -59,12 +59,12 @@ internal static class SupplyProtocol
             for (var j = 0; j < entryCount; j++)
             {
                 var groupId = BinaryPrimitives.ReadInt32LittleEndian(b[o..]);
-                var id2 = BinaryPrimitives.ReadInt32LittleEndian(b[(o + 4)..]);
+                var entryId = BinaryPrimitives.ReadInt32LittleEndian(b[(o + 4)..]);
                 var progress = BinaryPrimitives.ReadInt32LittleEndian(b[(o + 8)..]);
                 o += 12;
-                if (groupId != id || id2 <= 0 || progress < 0
-                    || progress > 100000000 || !seen.Add(id2)) return false;
-                entries.Add(new SupplyEntry(id2, progress, progress == 0 ? false
+                if (groupId != id || entryId <= 0 || progress < 0
+                    || progress > 100000000 || !seen.Add(entryId)) return false;
+                entries.Add(new SupplyEntry(entryId, progress, progress == 0 ? false
                     : null));
             }
             // Group id 0 is accepted only as an empty slot and is not returned.
