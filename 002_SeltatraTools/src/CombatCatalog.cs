@@ -27,10 +27,10 @@ internal sealed class CombatCatalog
                 skills[id] = new(skill.Value.GetProperty("name").GetString(), skill.Value.GetProperty("en").GetString());
             }
         }
-        var updates = Path.Combine(root, "config", "combat-skill-updates.json");
-        if (File.Exists(updates))
+        var updatesPath = Path.Combine(root, "config", "combat-skill-updates.json");
+        if (File.Exists(updatesPath))
         {
-            foreach (var skill in JsonSerializer.Deserialize<Dictionary<int, CombatSkill>>(File.ReadAllText(updates),
+            foreach (var skill in JsonSerializer.Deserialize<Dictionary<int, CombatSkill>>(File.ReadAllText(updatesPath),
                 new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? [])
             {
                 // Entries in the updates file replace base entries with the same id. Web defaults
@@ -46,10 +46,10 @@ internal sealed class CombatCatalog
                 summonNpcs.Add(id);
             }
         }
-        var names = Path.Combine(root, "config", "combat-npc-names.json");
-        if (File.Exists(names))
+        var npcNamesPath = Path.Combine(root, "config", "combat-npc-names.json");
+        if (File.Exists(npcNamesPath))
         {
-            foreach (var npc in JsonSerializer.Deserialize<Dictionary<int, string>>(File.ReadAllText(names)) ?? [])
+            foreach (var npc in JsonSerializer.Deserialize<Dictionary<int, string>>(File.ReadAllText(npcNamesPath)) ?? [])
             {
                 npcNames[npc.Key] = npc.Value;
             }
@@ -62,10 +62,10 @@ internal sealed class CombatCatalog
         {
             nonDamage.Add(id.GetInt32());
         }
-        var buffs = Path.Combine(root, "config", "combat-buffs.json");
-        if (File.Exists(buffs))
+        var buffsPath = Path.Combine(root, "config", "combat-buffs.json");
+        if (File.Exists(buffsPath))
         {
-            foreach (var buff in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(buffs)) ?? [])
+            foreach (var buff in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(buffsPath)) ?? [])
             {
                 // Only keys written as "0x" followed by hex digits are kept, so "0x1A" maps to 26.
                 // Any other key is dropped.

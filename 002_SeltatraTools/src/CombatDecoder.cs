@@ -72,10 +72,10 @@ internal static class CombatProtocol
                 break;
             }
         }
-        var at = marker + 4;
+        var amountAt = marker + 4;
         // The first varint after the marker is discarded. The second is the amount, which must be
         // between 1 and MaximumAmount.
-        if (marker < 0 || !Var(b, ref at, out _) || !Var(b, ref at, out var amount) || amount is <= 0 || amount > MaximumAmount)
+        if (marker < 0 || !Var(b, ref amountAt, out _) || !Var(b, ref amountAt, out var amount) || amount is <= 0 || amount > MaximumAmount)
         {
             return false;
         }
@@ -112,12 +112,12 @@ internal static class CombatProtocol
         {
             return false;
         }
-        var observed = BinaryPrimitives.ReadInt32LittleEndian(b.Slice(p));
-        if (observed <= 0)
+        var recordedSkill = BinaryPrimitives.ReadInt32LittleEndian(b.Slice(p));
+        if (recordedSkill <= 0)
         {
             return false;
         }
-        hit = new(actor, target, observed, amount, heal, false, true, 1, effect);
+        hit = new(actor, target, recordedSkill, amount, heal, false, true, 1, effect);
         return true;
     }
 }

@@ -16,26 +16,26 @@ internal static class CombatRoster
         for (int i = 2; i + 10 <= body.Length; i++)
         {
             int length = body[i];
-            int level = i + 1 + length;
+            int classOffset = i + 1 + length;
             // The record from i is a name length byte, then the name, then two int32 values read
             // as class id and world level.
-            if (length is < 1 or > 36 || level + 8 > body.Length)
+            if (length is < 1 or > 36 || classOffset + 8 > body.Length)
                 continue;
             int server = BinaryPrimitives.ReadUInt16LittleEndian(body[(i - 2)..]);
-            int classId = BinaryPrimitives.ReadInt32LittleEndian(body[level..]);
-            int worldLevel = BinaryPrimitives.ReadInt32LittleEndian(body[(level + 4)..]);
+            int classId = BinaryPrimitives.ReadInt32LittleEndian(body[classOffset..]);
+            int worldLevel = BinaryPrimitives.ReadInt32LittleEndian(body[(classOffset + 4)..]);
             if (server is < 1000 or > 2999 || classId is < 5 or > 40 || worldLevel is < 1 or > 60
                 || !WireName(body.Slice(i + 1, length), out string name))
                 continue;
             int suffixServer = 0;
-            // The trailing server may be 12 or 13 bytes past the level field, and the first
+            // The trailing server may be 12 or 13 bytes past the class field, and the first
             // candidate that passes is used.
             foreach (int offset in new[] { 12, 13 })
             {
-                if (level + offset + 4 > body.Length)
+                if (classOffset + offset + 4 > body.Length)
                     continue;
-                int candidate = BinaryPrimitives.ReadUInt16LittleEndian(body[(level + offset)..]);
-                int next = BinaryPrimitives.ReadUInt16LittleEndian(body[(level + offset + 2)..]);
+                int candidate = BinaryPrimitives.ReadUInt16LittleEndian(body[(classOffset + offset)..]);
+                int next = BinaryPrimitives.ReadUInt16LittleEndian(body[(classOffset + offset + 2)..]);
                 // The value must look like 1027, with its last two digits between 1 and 30. It
                 // must also be followed by the same value or by a word whose high byte is 16.
                 if (candidate is >= 1000 and <= 2999 && candidate % 100 is >= 1 and <= 30
@@ -45,14 +45,14 @@ internal static class CombatRoster
                     break;
                 }
             }
-            int earlyKey = 0;
-            int earlyLevel = 0;
+            int rosterKey = 0;
+            int slot = 0;
             // The ten bytes before the length byte use the same layout as Update: a flag byte, a
             // value from 1 to 20, an int32 key, a prefix server and the server.
             if (i >= 10 && body[i - 10] != 0 && body[i - 9] is >= 1 and <= 20)
             {
-                earlyKey = BinaryPrimitives.ReadInt32LittleEndian(body[(i - 8)..]);
-                earlyLevel = body[i - 9];
+                rosterKey = BinaryPrimitives.ReadInt32LittleEndian(body[(i - 8)..]);
+                slot = body[i - 9];
                 if (suffixServer == 0)
                 {
                     int prefixServer = BinaryPrimitives.ReadUInt16LittleEndian(body[(i - 4)..]);
@@ -60,10 +60,10 @@ internal static class CombatRoster
                         suffixServer = prefixServer;
                 }
             }
-            members.Add(new(name, server, CombatCatalog.RosterClass(classId), suffixServer, earlyKey, earlyLevel));
+            members.Add(new(name, server, CombatCatalog.RosterClass(classId), suffixServer, rosterKey, slot));
             // With the loop's i++, scanning resumes just after the world level, so an accepted
             // row's bytes are not scanned again.
-            i = level + 7;
+            i = classOffset + 7;
             if (members.Count >= 64)
                 break;
         }
@@ -77,19 +77,19 @@ internal static class CombatRoster
         // flag byte.
         if (b.Length < 20 || b.Length > 4096 || b[0] == 0 || b[1] is < 1 or > 20)
             return false;
-        int time = BinaryPrimitives.ReadInt32LittleEndian(b[2..]);
-        int playerClass = BinaryPrimitives.ReadUInt16LittleEndian(b[8..]);
+        int rosterKey = BinaryPrimitives.ReadInt32LittleEndian(b[2..]);
+        int server = BinaryPrimitives.ReadUInt16LittleEndian(b[8..]);
         int size = b[10];
-        int levelOffset = 11 + size;
-        if (time <= 0 || playerClass is < 1000 or > 2999 || size is < 1 or > 36 || levelOffset + 8 > b.Length
+        int classOffset = 11 + size;
+        if (rosterKey <= 0 || server is < 1000 or > 2999 || size is < 1 or > 36 || classOffset + 8 > b.Length
             || !WireName(b.Slice(11, size), out string name))
             return false;
-        int worldLevel = BinaryPrimitives.ReadInt32LittleEndian(b[levelOffset..]);
-        int level = BinaryPrimitives.ReadInt32LittleEndian(b[(levelOffset + 4)..]);
-        if (worldLevel is < 5 or > 40 || level is < 1 or > 60)
+        int classId = BinaryPrimitives.ReadInt32LittleEndian(b[classOffset..]);
+        int level = BinaryPrimitives.ReadInt32LittleEndian(b[(classOffset + 4)..]);
+        if (classId is < 5 or > 40 || level is < 1 or > 60)
             return false;
-        int word = BinaryPrimitives.ReadUInt16LittleEndian(b[6..]);
-        member = new(name, playerClass, CombatCatalog.RosterClass(worldLevel), word is >= 1000 and <= 2999 ? word : 0, time, b[1]);
+        int homeServer = BinaryPrimitives.ReadUInt16LittleEndian(b[6..]);
+        member = new(name, server, CombatCatalog.RosterClass(classId), homeServer is >= 1000 and <= 2999 ? homeServer : 0, rosterKey, b[1]);
         return true;
     }
 

@@ -349,8 +349,8 @@ sealed partial class CombatStore : IDisposable
                     if (Included(entity)) ConfirmBossDeath(room, at);
                 }
             }
-            var finished = active;
-            if (finished != null && (opcode == 568 || opcode == 2360) &&
+            var fight = active;
+            if (fight != null && (opcode == 568 || opcode == 2360) &&
                 CombatTelemetry.TryAim(b, opcode == 2360, out var warningCast) &&
                 npcTemplates.TryGetValue(warningCast.Actor, out var warningTemplate) &&
                 places.FindBoss(warningTemplate) is { } warningBoss)
@@ -359,33 +359,33 @@ sealed partial class CombatStore : IDisposable
                 // An unknown skill comes back as the generic "Compétence {id}" text and is
                 // replaced by a boss-neutral label.
                 if (spell == $"Compétence {warningCast.Skill}") spell = "Capacité du boss";
-                var active = finished.Templates.ContainsKey(warningCast.Actor) || finished.Targets.ContainsKey(warningCast.Actor);
+                var engaged = fight.Templates.ContainsKey(warningCast.Actor) || fight.Targets.ContainsKey(warningCast.Actor);
                 // Casts by the fight's own bosses extend LastMs, so phases without damage do not
                 // hit the 75 s idle close.
-                if (active) finished.LastMs = Math.Max(finished.LastMs, at);
-                bossWarnings.Observe(finished.Id, at, warningTemplate, warningBoss.Name, warningCast, spell, active, own, PartyTargetName(warningCast.Target));
+                if (engaged) fight.LastMs = Math.Max(fight.LastMs, at);
+                bossWarnings.Observe(fight.Id, at, warningTemplate, warningBoss.Name, warningCast, spell, engaged, own, PartyTargetName(warningCast.Target));
             }
-            finished = active;
-            if (finished != null && (opcode == 10808 || opcode == 11064) &&
+            fight = active;
+            if (fight != null && (opcode == 10808 || opcode == 11064) &&
                 CombatTelemetry.TryBuff(b, opcode == 11064, out var warningEffect) &&
                 npcTemplates.TryGetValue(warningEffect.Target, out var effectTemplate) &&
                 places.FindBoss(effectTemplate) is { } effectBoss &&
-                (finished.Templates.ContainsKey(warningEffect.Target) || finished.Targets.ContainsKey(warningEffect.Target)))
-                bossWarnings.Effect(finished.Id, at, effectTemplate, effectBoss.Name, warningEffect);
-            finished = active;
-            if (finished != null && opcode == 11320 && CombatTelemetry.TryBuffEnd(b, out var removedTarget, out var removedEffects)
+                (fight.Templates.ContainsKey(warningEffect.Target) || fight.Targets.ContainsKey(warningEffect.Target)))
+                bossWarnings.Effect(fight.Id, at, effectTemplate, effectBoss.Name, warningEffect);
+            fight = active;
+            if (fight != null && opcode == 11320 && CombatTelemetry.TryBuffEnd(b, out var removedTarget, out var removedInstances)
                 && npcTemplates.TryGetValue(removedTarget, out var removedTemplate) &&
                 places.FindBoss(removedTemplate) is { } removedBoss &&
-                (finished.Templates.ContainsKey(removedTarget) || finished.Targets.ContainsKey(removedTarget)))
-                foreach (var removedEffect in removedEffects)
-                    bossWarnings.Effect(finished.Id, at, removedTemplate, removedBoss.Name,
-                        new(0, removedTarget, removedEffect, 0, 0, 0, 0, true, false));
-            finished = active;
-            if (finished != null && opcode == 1504 && CombatTelemetry.TryStagger(b, out var staggerHp) &&
-                npcTemplates.TryGetValue(staggerHp.Entity, out var staggerTemplate) &&
+                (fight.Templates.ContainsKey(removedTarget) || fight.Targets.ContainsKey(removedTarget)))
+                foreach (var removedInstance in removedInstances)
+                    bossWarnings.Effect(fight.Id, at, removedTemplate, removedBoss.Name,
+                        new(0, removedTarget, removedInstance, 0, 0, 0, 0, true, false));
+            fight = active;
+            if (fight != null && opcode == 1504 && CombatTelemetry.TryStagger(b, out var stagger) &&
+                npcTemplates.TryGetValue(stagger.Entity, out var staggerTemplate) &&
                 places.FindBoss(staggerTemplate) is { } staggerBoss &&
-                (finished.Targets.ContainsKey(staggerHp.Entity) || finished.Templates.ContainsKey(staggerHp.Entity)))
-                bossWarnings.Stagger(finished.Id, at, staggerTemplate, staggerBoss.Name, staggerHp);
+                (fight.Targets.ContainsKey(stagger.Entity) || fight.Templates.ContainsKey(stagger.Entity)))
+                bossWarnings.Stagger(fight.Id, at, staggerTemplate, staggerBoss.Name, stagger);
 
             if (opcode == 662)
             {
@@ -782,18 +782,18 @@ sealed partial class CombatStore : IDisposable
 
     private void EngageBoss(uint id, long at)
     {
-        var finished = active;
+        var fight = active;
         // A fight with events but no boss is closed first, so trash damage is not merged into the
         // boss fight.
-        if (finished is { Bosses.Count: 0, Events.Count: > 0 })
+        if (fight is { Bosses.Count: 0, Events.Count: > 0 })
         {
             Finish("Début du boss");
-            finished = null;
+            fight = null;
         }
         // A different boss after 10 s of idle starts a new fight instead of joining the old one.
-        if (finished is { Bosses.Count: > 0 } &&
-            at - finished.LastMs >= IdleMs && npcTemplates.TryGetValue(id, out var candidateTemplate) &&
-            !finished.Bosses.ContainsKey(candidateTemplate))
+        if (fight is { Bosses.Count: > 0 } &&
+            at - fight.LastMs >= IdleMs && npcTemplates.TryGetValue(id, out var candidateTemplate) &&
+            !fight.Bosses.ContainsKey(candidateTemplate))
             Finish("Boss suivant");
         if (active == null) OpenFight(at);
         // Targets are capped at 200 per fight.

@@ -80,11 +80,11 @@ sealed class CombatTelemetry
         // Health known before the fight is seeded at time zero.
         foreach (var health in hp.Values) fight.Health.Add(health with { Ms = 0 });
         // Effects seen before the fight carry over with their remaining duration; untimed ones (-1) stay open.
-        foreach (var (elapsed, sourceValue) in buffs.Values)
+        foreach (var (seenAt, sourceValue) in buffs.Values)
         {
             // Example: an effect seen at 40,000 with 15,000 ms duration and a fight starting at
             // 50,000 carries over with 5,000 ms left.
-            long offset = fight.StartMs - elapsed;
+            long offset = fight.StartMs - seenAt;
             var active = sourceValue with { Ms = 0 };
             if (active.DurationMs >= 0 && offset >= active.DurationMs) continue;
             fight.Effects.Add(active with {
@@ -208,21 +208,21 @@ sealed class CombatTelemetry
     internal static bool TryBuff(ReadOnlySpan<byte> b, bool renewed, out CombatEffect? value)
     {
         value = null; int o = 0;
-        if (!CombatProtocol.Id(b, ref o, out uint actor) || o + 2 > b.Length) return false;
+        if (!CombatProtocol.Id(b, ref o, out uint target) || o + 2 > b.Length) return false;
         // Only the non-renewed form requires this byte to be 1. Both forms then skip one byte.
         if (!renewed && b[o++] != 1) return false;
         o++;
-        if (!CombatProtocol.Id(b, ref o, out uint target) || o + 20 > b.Length) return false;
+        if (!CombatProtocol.Id(b, ref o, out uint instance) || o + 20 > b.Length) return false;
         uint effectCode = BinaryPrimitives.ReadUInt32LittleEndian(b[o..]);
         uint wireDuration = BinaryPrimitives.ReadUInt32LittleEndian(b[(o + 4)..]);
         uint serverRemaining = BinaryPrimitives.ReadUInt32LittleEndian(b[(o + 8)..]);
         o += 20;
-        if (effectCode is < 10 or > 2_999_999_999 || !CombatProtocol.Id(b, ref o, out uint instance) || instance > 10_000_000)
+        if (effectCode is < 10 or > 2_999_999_999 || !CombatProtocol.Id(b, ref o, out uint caster) || caster > 10_000_000)
             return false;
         // Example: effect code 123456 gives 12345. A nonzero server remaining time marks the
         // effect untimed, because uint.MaxValue becomes -1 when cast to int. Timed durations are
         // capped at 24 h.
-        value = new CombatEffect(0, actor, target, effectCode, (int)(effectCode / 10), instance,
+        value = new CombatEffect(0, target, instance, effectCode, (int)(effectCode / 10), caster,
             (int)(serverRemaining != 0 ? uint.MaxValue : Math.Min(wireDuration, 86_400_000)),
             false, false);
         return true;
