@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
+using CubeRadar.Core.Protocol;
 
 namespace Seltatra.Tools;
 internal sealed record ArcanaCapturedLine(string Skill, int Level);
@@ -129,7 +130,7 @@ internal sealed class ArcanaCapture
                 }
                 return;
             }
-            if (opcode == 0x3336 && owner is { } current && flows.TryGetValue(flow, out var ready) &&
+            if (opcode == PlayerMessages.IdentityResponse && owner is { } current && flows.TryGetValue(flow, out var ready) &&
                 at >= ready.At && at - ready.At <= 120000)
             {
                 key = current.Key; name = current.Name; server = current.Server; seen = ready.At;
@@ -138,7 +139,7 @@ internal sealed class ArcanaCapture
                 return;
             }
             // An owner frame for another character clears what was published.
-            if (opcode == 0x3336 && owner is { } other && key is not null && other.Key != key)
+            if (opcode == PlayerMessages.IdentityResponse && owner is { } other && key is not null && other.Key != key)
             {
                 key = null; name = null; server = 0; seen = 0; cards = Array.Empty<ArcanaCapturedCard>();
             }

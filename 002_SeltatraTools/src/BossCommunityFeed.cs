@@ -121,26 +121,26 @@ internal sealed class BossCommunityFeed : IDisposable
         List<BossReading> readings = new();
         foreach (JsonProperty property in bosses.EnumerateObject())
         {
-            // Keys are six digits: "101007" gives slot/100 = 1010 and rank 7. Bad keys are
+            // Keys are six digits: "101007" gives key/100 = 1010 and slot 7. Bad keys are
             // skipped, not treated as errors.
-            if (!int.TryParse(property.Name, out int slot) || slot / 100 != 1010) { continue; }
-            int rank = slot % 100;
-            if (rank is < 1 or > 24) { continue; }
+            if (!int.TryParse(property.Name, out int encoded) || encoded / 100 != BossKind.Field) { continue; }
+            int slot = encoded % 100;
+            if (slot is < 1 or > 24) { continue; }
             JsonElement slotValue = property.Value;
             if (slotValue.ValueKind != JsonValueKind.Object || !slotValue.TryGetProperty("confirmed", out JsonElement confirmed) || confirmed.ValueKind != JsonValueKind.True || !Int(slotValue, "reportedAt", out long reported)) { continue; }
             long reportedMs = Milliseconds(reported);
             if (reportedMs <= 0 || reportedMs > now + 30000 || reportedMs < now - 172800000 || !slotValue.TryGetProperty("state", out JsonElement state) || state.ValueKind != JsonValueKind.String) { continue; }
             bool up = state.GetString() == "up";
             if (!up && state.GetString() != "dead") { continue; }
-            long next2 = 0;
+            long respawnMs = 0;
             if (!up)
             {
                 if (!Int(slotValue, "nextSpawn", out long next)) { continue; }
-                next2 = Milliseconds(next);
+                respawnMs = Milliseconds(next);
                 // A past nextSpawn is kept; only times more than 48 h ahead are dropped.
-                if (next2 <= 0 || next2 > now + 172800000) { continue; }
+                if (respawnMs <= 0 || respawnMs > now + 172800000) { continue; }
             }
-            readings.Add(new BossReading(selected, BossKind.Field, slot % 100, up, next2, reportedMs, null, null, "a2tools"));
+            readings.Add(new BossReading(selected, BossKind.Field, slot, up, respawnMs, reportedMs, null, null, "a2tools"));
         }
         // An empty result counts as a failure, so the previous readings for this server are kept.
         if (readings.Count == 0) { throw new InvalidDataException("Aucun timer confirmé pour ce serveur."); }

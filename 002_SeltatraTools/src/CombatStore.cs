@@ -172,7 +172,7 @@ sealed partial class CombatStore : IDisposable
                 }
                 return;
             }
-            if (opcode == 13110 && PlayerMessages.TryParseIdentity(b, true, out var self))
+            if (opcode == PlayerMessages.IdentityResponse && PlayerMessages.TryParseIdentity(b, true, out var self))
             {
                 if (flow != connection || own != self.EntityId)
                 {

@@ -142,8 +142,8 @@ internal sealed class FarmStore
         if (op == 3981) { if (record && body.Length >= 7) { var questId = BinaryPrimitives.ReadUInt32LittleEndian(body[2..]); Evidence(new { source = "quest-turn-in", at, questId }); } return; }
         if (op is not 4438 and not 6998) return;
         // The parser reads from offset 2, as in a full frame; the two leading bytes stay zero.
-        var hint = new byte[body.Length + 2]; body.CopyTo(hint.AsSpan(2));
-        var parsed = CurrencyItemParser.ParseAllExact(hint, 2, op == 6998);
+        var frame = new byte[body.Length + 2]; body.CopyTo(frame.AsSpan(2));
+        var parsed = CurrencyItemParser.ParseAllExact(frame, 2, op == 6998);
         // An inexact parse changes no baseline.
         if (parsed.Mode != CurrencyParseMode.Exact) { rejectedRewardFrames++; return; }
         exactRewardFrames++;
@@ -189,8 +189,8 @@ internal sealed class FarmStore
     {
         var events = parsed.Items.Where(x => x.Item.ItemId == 930100003 && x.Item.Container == 1).ToArray();
         if (events.Length == 0) return;
-        var tryGetValue = abyssStacks.TryGetValue(connection, out var stacks);
-        if (!tryGetValue)
+        var hadBaseline = abyssStacks.TryGetValue(connection, out var stacks);
+        if (!hadBaseline)
         {
             // Connections beyond 64 are not tracked.
             if (abyssStacks.Count >= 64) return;
@@ -199,7 +199,7 @@ internal sealed class FarmStore
         }
         // Decimal sums cannot overflow; the gain is range-checked before it is cast to long.
         var previousTotal = stacks!.Values.Sum(i => (decimal)i.Count);
-        var incomplete = !tryGetValue;
+        var incomplete = !hadBaseline;
         foreach (var change in events)
         {
             var item = change.Item;
@@ -217,7 +217,7 @@ internal sealed class FarmStore
     }
     internal void ResetCapture()
     { lock (gate) { Advance(); if (current != null) current.Running = false; flows.Clear(); lastGather.Clear(); rewardStacks.Clear(); abyssStacks.Clear(); Save(); } }
-    internal void OnFrame(int connection, long at, ushort op, ReadOnlySpan<byte> body, (string Name, string Class, int Server)? owner)
+    internal void OnFrame(int connection, long at, ushort op, ReadOnlySpan<byte> body, (string Key, string Name, int Server)? owner)
     {
         lock (gate)
         {
@@ -225,13 +225,13 @@ internal sealed class FarmStore
             if (op == 9782) { flows.Remove(connection); lastGather.Remove(connection); rewardStacks.Remove(connection); abyssStacks.Remove(connection); return; }
             // Baselines are kept current while paused; recording needs a running session and a
             // matching or unset character.
-            if (op is 4438 or 6998) ObserveReward(connection, at, op, body, current?.Running == true && owner.HasValue && (current.Character == null || current.Character == owner.Value.Name));
+            if (op is 4438 or 6998) ObserveReward(connection, at, op, body, current?.Running == true && owner.HasValue && (current.Character == null || current.Character == owner.Value.Key));
             if (current?.Running != true) return;
             Advance();
             if (owner == null) return;
             // Another character pauses the session instead of mixing its counts into it.
-            if (current.Character != null && current.Character != owner.Value.Name) { current.Running = false; flows.Clear(); lastGather.Clear(); Save(); return; }
-            current.Character = owner.Value.Name; current.ServerId = owner.Value.Server;
+            if (current.Character != null && current.Character != owner.Value.Key) { current.Running = false; flows.Clear(); lastGather.Clear(); Save(); return; }
+            current.Character = owner.Value.Key; current.ServerId = owner.Value.Server;
             if (op == 13197)
             {
             if (GatherResult.TryRead(body, out var gather))

@@ -22,8 +22,7 @@ internal sealed class FieldBossStore
         path = Path.Combine(data, "field-bosses.json");
         mapPath = Path.Combine(data, "field-boss-maps.json");
         using var configDocument = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "config", "field-bosses.json")));
-        var config = configDocument.RootElement;
-        maps = System.Text.Json.JsonSerializer.Deserialize<FieldBossMap[]>(config.GetProperty("maps"), json) ?? [];
+        maps = System.Text.Json.JsonSerializer.Deserialize<FieldBossMap[]>(configDocument.RootElement.GetProperty("maps"), json) ?? [];
         try {
             // Learned ids apply only to maps without a configured id. Each must be in the range
             // Parse accepts (map 20 included) and unused by another map. A missing or unreadable
@@ -88,11 +87,11 @@ internal sealed class FieldBossStore
             }
             // If the status frame already carries a valid server, it is committed in the same
             // call. Otherwise it waits for a later frame on the same flow, for up to 120000 ms.
-            if (server >= 1000 && server <= 2999 && pending.Remove(flow, out var response) && at - response.Seen <= 120000)
+            if (server >= 1000 && server <= 2999 && pending.Remove(flow, out var waiting) && at - waiting.Seen <= 120000)
             {
                 // SeenMs comes from the reference clock when one is present, otherwise from the
                 // frame time.
-                foreach (var value in response.Slots) { var item=value with{Server=server,SeenMs=response.ReferenceSeen}; readings[$"{server}:{item.Map}:{item.Slot}"]=item; }
+                foreach (var value in waiting.Slots) { var item=value with{Server=server,SeenMs=waiting.ReferenceSeen}; readings[$"{server}:{item.Map}:{item.Slot}"]=item; }
                 try { var tmp=path+".tmp"; File.WriteAllText(tmp,System.Text.Json.JsonSerializer.Serialize(readings,json)); File.Move(tmp,path,true); error=null; } catch(Exception ex) when(ex is IOException or UnauthorizedAccessException) { error="Sauvegarde des timers impossible : "+ex.Message; }
             }
         }

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Text.Json;
+using CubeRadar.Core.Protocol;
 
 namespace Seltatra.Tools;
 
@@ -78,7 +79,7 @@ internal sealed class InventoryStock
         lock (gate)
         {
             if (opcode == 0x2636) { flows.Remove(connection); if (active == connection) active = null; return; }
-            if (opcode != 0x1156 && opcode != 0x1B56 && opcode != 0x3336 && character is null) return;
+            if (opcode != 0x1156 && opcode != 0x1B56 && opcode != PlayerMessages.IdentityResponse && character is null) return;
             // Tracking is capped at 64 connections by evicting the one whose last frame is oldest.
             if (flows.Count >= 64 && !flows.ContainsKey(connection)) flows.Remove(flows.MinBy(x => x.Value.SeenMs).Key);
             if (!flows.TryGetValue(connection, out Flow f)) f = flows[connection] = new();
@@ -90,7 +91,7 @@ internal sealed class InventoryStock
                 // mix.
                 if (f.Character is not null && f.Character != character) { f = new() { SeenMs = at }; flows[connection] = f; }
                 f.Character = character; f.Name = name ?? ""; f.Server = server;
-                if (!sameIdentity || opcode == 0x3336 || active is null) active = connection;
+                if (!sameIdentity || opcode == PlayerMessages.IdentityResponse || active is null) active = connection;
             }
             switch (opcode)
             {

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
+using CubeRadar.Core.Protocol;
 
 namespace Seltatra.Tools;
 
@@ -157,7 +158,7 @@ internal sealed class PantheonStore
                 current = null;
                 return;
             }
-            if (opcode is not (0x3336 or 0x8CE2 or 0x96E2 or 0xAF8A or 0xB18A)) return;
+            if (opcode is not (PlayerMessages.IdentityResponse or 0x8CE2 or 0x96E2 or 0xAF8A or 0xB18A)) return;
 
             if (!flows.TryGetValue(flow, out var state))
             {
@@ -166,7 +167,7 @@ internal sealed class PantheonStore
                 flows[flow] = state = new Flow();
             }
             state.SeenMs = at;
-            if (opcode == 0x3336 && owner is { } identity)
+            if (opcode == PlayerMessages.IdentityResponse && owner is { } identity)
             {
                 // A different character on the same connection discards what was held for the
                 // previous one.
@@ -174,18 +175,18 @@ internal sealed class PantheonStore
                 { state.Owned = null; state.ActiveSlots = null; state.Presets.Clear(); }
                 state.Key = identity.Key;
                 current = identity.Key;
-                if (!characters.TryGetValue(identity.Key, out var held))
-                    characters[identity.Key] = held = new PantheonReading { Key = identity.Key };
-                held.Name = identity.Name;
-                held.Server = identity.Server;
+                if (!characters.TryGetValue(identity.Key, out var stored))
+                    characters[identity.Key] = stored = new PantheonReading { Key = identity.Key };
+                stored.Name = identity.Name;
+                stored.Server = identity.Server;
                 // Held readings are adopted only if taken no later than identification and at most
                 // 120 000 ms before it. Held at 5 000 and named at 130 000 gives 125 000, so
                 // nothing is adopted and the readings stay held.
                 if (at >= state.At && at - state.At <= 120_000)
                 {
-                    if (state.Owned is not null) { held.Owned = state.Owned; held.OwnedMs = state.At; }
-                    if (state.ActiveSlots is not null) { held.ActiveSlots = state.ActiveSlots; held.ActiveMs = state.ActiveMs; }
-                    foreach (var (id, saved) in state.Presets) { held.Presets[id] = saved; held.PresetMs[id] = state.At; }
+                    if (state.Owned is not null) { stored.Owned = state.Owned; stored.OwnedMs = state.At; }
+                    if (state.ActiveSlots is not null) { stored.ActiveSlots = state.ActiveSlots; stored.ActiveMs = state.ActiveMs; }
+                    foreach (var (id, saved) in state.Presets) { stored.Presets[id] = saved; stored.PresetMs[id] = state.At; }
                     state.Owned = null; state.ActiveSlots = null; state.Presets.Clear();
                     Save();
                 }

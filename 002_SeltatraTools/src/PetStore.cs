@@ -1,4 +1,4 @@
-using System.Buffers.Binary; using System.Text.Json;
+using System.Buffers.Binary; using System.Text.Json; using CubeRadar.Core.Protocol;
 
 namespace Seltatra.Tools;
 
@@ -72,7 +72,7 @@ sealed class PetStore : IDisposable {
     return false;
   }
   internal void OnFrame(int flow,long at,ushort opcode,ReadOnlySpan<byte> body,(string Key,string Name,int Server)? owner,Func<string,string?>? scopeFor=null){
-    if(opcode is not(0x90 or 0xd80 or 0x990 or 0x1490 or 0x2636 or 0x3336))return;
+    if(opcode is not(0x90 or 0xd80 or 0x990 or 0x1490 or 0x2636 or PlayerMessages.IdentityResponse))return;
     lock(gate){
       ReconcileScopes(scopeFor);
       // This opcode ends the session, so the buffered readings and the current character are
@@ -82,7 +82,7 @@ sealed class PetStore : IDisposable {
         // Readings held for this flow before its owner was known are applied only if they are at
         // most 120000 ms old and not later than this frame.
         if(pending.Remove(flow,out var earlier))foreach(var r in earlier.Where(r=>at>=r.At&&at-r.At<=120000))Apply(person,r.At,r.Reading);}
-      if(opcode==0x2636||opcode==0x3336)return;
+      if(opcode==0x2636||opcode==PlayerMessages.IdentityResponse)return;
       bool matched=TryRead(opcode,body,ids,out var reading); var name=opcode.ToString("x4"); var cell=stats.GetValueOrDefault(name);
       stats[name]=(cell.Total+1,cell.Matched+(matched?1:0)); if(samples.Count>=4)samples.Dequeue();
       // At most 16384 bytes are hex-encoded, and Truncated marks a longer body.
@@ -108,11 +108,11 @@ sealed class PetStore : IDisposable {
   void Apply((string Key,string Name,int Server) owner,long at,PetReading reading){
     // Linked characters share one scope, and the record in that scope with the newest SeenMs wins,
     // with a complete list breaking ties. This reading is then layered on top of that record.
-    var character=Bind(owner,null); var crdtSource=characters.Values.Where(p=>Scope(p)==Scope(character)).OrderByDescending(p=>p.SeenMs).ThenByDescending(p=>p.Complete).First();
+    var character=Bind(owner,null); var freshest=characters.Values.Where(p=>Scope(p)==Scope(character)).OrderByDescending(p=>p.SeenMs).ThenByDescending(p=>p.Complete).First();
     // A reading older than the freshest record in the scope is dropped, so replayed or late frames
     // never roll the shared state back.
-    if(at<crdtSource.SeenMs)return;
-    character.Pets=new(crdtSource.Pets);character.Complete=crdtSource.Complete;
+    if(at<freshest.SeenMs)return;
+    character.Pets=new(freshest.Pets);character.Complete=freshest.Complete;
     if(reading.Kind=="list"){character.Pets=reading.Values.ToDictionary(p=>p.Id);character.Complete=true;}
     else foreach(var value in reading.Values){
       if(reading.Kind=="level")character.Pets[value.Id]=value;
@@ -129,8 +129,8 @@ sealed class PetStore : IDisposable {
       var selectedGroup=groups.FirstOrDefault(g=>g.Key==selectedScope);
       // The shown record can come from a member that accepted filtered out.
       var person=selectedGroup is null?null:characters.Values.Where(c=>Scope(c)==selectedGroup.Key).OrderByDescending(c=>c.SeenMs).ThenByDescending(c=>c.Complete).First();
-      var currentRecord=visible.FirstOrDefault(c=>c.Key==current); var currentScope=currentRecord is null?null:Scope(currentRecord); var returned=selectedGroup?.Key;
-      return new{CurrentCharacterId=currentScope,SelectedCharacterId=returned,
+      var currentRecord=visible.FirstOrDefault(c=>c.Key==current); var currentScope=currentRecord is null?null:Scope(currentRecord);
+      return new{CurrentCharacterId=currentScope,SelectedCharacterId=selectedGroup?.Key,
         Characters=visible.Select(c=>new{Id=c.Key,c.Name,c.Server}),
         Scopes=groups.Select(g=>new{Id=g.Key,g.First().Server,Aliases=g.Select(c=>c.Name).Distinct().ToArray()}),
         GroupMembers=selectedGroup is null?[]:characters.Values.Where(c=>Scope(c)==selectedGroup.Key).Select(c=>c.Key).ToArray(),

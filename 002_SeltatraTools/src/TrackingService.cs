@@ -83,7 +83,7 @@ public sealed class TrackingService : IDisposable
             factionAccess.Observe(meta.Opcode, body, arrived);
             // An identity frame of this opcode that parses as Elyos lifts an imported faction
             // block, so the frame that clears it is already processed below.
-            if (meta.Opcode == 13110 && PlayerMessages.TryParseIdentity(body, true, out PlayerIdentity id) && id.Faction == PlayerFaction.Elyos)
+            if (meta.Opcode == PlayerMessages.IdentityResponse && PlayerMessages.TryParseIdentity(body, true, out PlayerIdentity id) && id.Faction == PlayerFaction.Elyos)
                 importedFactionBlocked = false;
             // While blocked, no tracker or engine sees the frame, but the revision still moves so
             // pollers notice capture activity.
@@ -93,15 +93,15 @@ public sealed class TrackingService : IDisposable
             // The engine has already seen this frame, so a self id it learns from this frame
             // counts at once. The body's leading varint must equal that id.
             if (engine.SelfId is { } sid && Wire.TryVarint(body, ref off, out uint objectId) && objectId == sid
-                && (cfg.SelfIdOpcodes.Contains(meta.Opcode) || meta.Opcode == 13110))
+                && (cfg.SelfIdOpcodes.Contains(meta.Opcode) || meta.Opcode == PlayerMessages.IdentityResponse))
                 Combat.ObserveLocal(flow.Id, arrived, sid);
             // Activities runs first so that CharacterForFlow and the server lookups used by later
             // trackers reflect this frame.
             Activities.OnFrame(flow.Id, arrived, meta.Opcode, body);
-            (string Name, string Server, int Level)? character = Activities.CharacterForFlow(flow.Id);
+            (string Key, string Name, int Server)? character = Activities.CharacterForFlow(flow.Id);
             Farm.OnFrame(flow.Id, arrived, meta.Opcode, body, character);
             Pets.OnFrame(flow.Id, arrived, meta.Opcode, body, character, key => Activities.Contains(key) ? Activities.ServerFor(key) : null);
-            Inventory.OnFrame(flow.Id, arrived, meta.Opcode, body, character?.Name, character?.Server, character?.Level ?? 0);
+            Inventory.OnFrame(flow.Id, arrived, meta.Opcode, body, character?.Key, character?.Name, character?.Server ?? 0);
             Arcanas.OnFrame(flow.Id, arrived, meta.Opcode, body, character);
             Pantheon.OnFrame(flow.Id, arrived, meta.Opcode, body, character);
             Bosses.OnFrame(flow.Id, arrived, meta.Opcode, body, Activities.ServerForFlow(flow.Id));
@@ -193,7 +193,7 @@ public sealed class TrackingService : IDisposable
 
 internal sealed record TransmutationSnapshot(Dictionary<int, int> Server, Dictionary<int, int> Character, long SeenMs);
 
-/// <summary>Fields 15.6 live quotas stored by the client. Invalid or modified blobs return no snapshot.</summary>
+/// <summary>Live quotas stored by the client. Invalid or modified blobs return no snapshot.</summary>
 internal static class TransmutationProtocol
 {
     internal const int ServerOdRecipe = 31070001;
@@ -203,10 +203,9 @@ internal static class TransmutationProtocol
     internal static bool Parse(ReadOnlySpan<byte> body, long at, out TransmutationSnapshot snapshot)
     {
         snapshot = new([], [], at);
-        int size = body.Length;
         // Six bytes is the smallest valid blob: a four-byte zero header plus two empty group
         // counts. One server entry and no character entries gives 4 + 1 + 8 + 1 = 14 bytes.
-        if (size is < 6 or > 4096 || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(body) != 0) return false;
+        if (body.Length is < 6 or > 4096 || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(body) != 0) return false;
         int p = 4;
         // Trailing bytes after the second group reject the whole blob.
         if (!ReadGroup(body, ref p, out Dictionary<int, int> server) || !ReadGroup(body, ref p, out Dictionary<int, int> character) || p != body.Length) return false;

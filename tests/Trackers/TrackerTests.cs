@@ -9,7 +9,7 @@ namespace Seltatra.Tests.Trackers;
 /// </summary>
 public sealed class TrackerTests : IDisposable
 {
-    static readonly (string Name, string Server, int Level)? Character = ("1301:alice", "Alice", 1301);
+    static readonly (string Key, string Name, int Server)? Character = ("1301:alice", "Alice", 1301);
     readonly string dir = Directory.CreateTempSubdirectory("trackers").FullName;
 
     public void Dispose() => Directory.Delete(dir, true);
