@@ -134,17 +134,17 @@ internal sealed class HomeNews : IDisposable
         // An absolute cover_image replaces the base, so the scheme, host and port checks still
         // apply.
         if (Uri.TryCreate(new Uri("https://newsfeed.example/"),
-                Text("cover_image", ref item), out Uri? relative) &&
-            relative.Scheme == Uri.UriSchemeHttps &&
-            relative.Host == "newsfeed.example" && relative.IsDefaultPort &&
-            string.IsNullOrEmpty(relative.UserInfo))
-            image = relative.AbsoluteUri;
+                Text("cover_image", ref item), out Uri? imageUri) &&
+            imageUri.Scheme == Uri.UriSchemeHttps &&
+            imageUri.Host == "newsfeed.example" && imageUri.IsDefaultPort &&
+            string.IsNullOrEmpty(imageUri.UserInfo))
+            image = imageUri.AbsoluteUri;
         // An absent or unparseable date yields null rather than rejecting the article.
         DateTimeOffset? published =
             DateTimeOffset.TryParse(Text("published_at", ref item),
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.None, out DateTimeOffset parsed)
-                ? parsed : (DateTimeOffset?)null;
+                ? parsed : null;
         return new NewsItem(title,
             "https://newsfeed.example/actualite.html?slug=" +
             Uri.EscapeDataString(slug), image, published);

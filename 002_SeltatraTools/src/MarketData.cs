@@ -258,9 +258,9 @@ sealed partial class MarketData : IDisposable
         JsonElement[] rows = RpcData(roster).EnumerateArray().ToArray();
         // Exactly one roster row must match the chosen server as a European race-1 entry with
         // `world` explicitly false. Zero or several matches both reject it.
-        if (rows.Count(r => Int(r, "serverId", out int world) && world == server && ati(r) && ath(r, false)) != 1)
+        if (rows.Count(r => Int(r, "serverId", out int rowServer) && rowServer == server && IsEuropeanElyos(r) && HasWorldFlag(r, false)) != 1)
             throw new FormatException("Le serveur choisi n’est pas reconnu dans le marché Europe élyséen.");
-        JsonElement[] markets = rows.Where(r => ati(r) && ath(r, true)).ToArray();
+        JsonElement[] markets = rows.Where(r => IsEuropeanElyos(r) && HasWorldFlag(r, true)).ToArray();
         // The world market is the single European race-1 row with `world` true. Its id must be
         // positive and must not fall in the player-server range, so a player server can never be
         // taken for the market.
@@ -330,12 +330,12 @@ sealed partial class MarketData : IDisposable
     /// True only when `world` is present and is exactly the expected boolean. A missing property
     /// fails both true and false checks.
     /// </summary>
-    internal static bool ath(JsonElement row, bool expected)
+    internal static bool HasWorldFlag(JsonElement row, bool expected)
         => row.TryGetProperty("world", out JsonElement value) && value.ValueKind == (expected ? JsonValueKind.True : JsonValueKind.False);
     /// <summary>
     /// Region is compared case-sensitively as lowercase "eu", unlike the uppercase "EU" of the
     /// exchange roster.
     /// </summary>
-    internal static bool ati(JsonElement row) => Text(row, "region") == "eu" && Int(row, "race", out int race) && race == 1;
+    internal static bool IsEuropeanElyos(JsonElement row) => Text(row, "region") == "eu" && Int(row, "race", out int race) && race == 1;
     public void Dispose() { client.Dispose(); gate.Dispose(); worldGate.Dispose(); }
 }

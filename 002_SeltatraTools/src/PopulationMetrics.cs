@@ -101,11 +101,11 @@ internal sealed class PopulationMetrics : IDisposable
             // Detail pages lack the "50k+" column, so CP sits at index 2 and item level at 3
             // there, against 3 and 4 on the eu and global pages.
             int cpIndex = detail ? 2 : 3, gsIndex = detail ? 3 : 4;
-            double? count = Number(cells[cpIndex]), average = Number(cells[gsIndex]), indexed = Number(cells[1]);
+            double? averageCp = Number(cells[cpIndex]), averageItemLevel = Number(cells[gsIndex]), indexed = Number(cells[1]);
             // A missing character count fails the row, while a missing CP or item level passes
             // through as null.
-            if (indexed is not (>= 0 and <= 10_000_000) || count is < 50_000 or > 10_000_000 || average is <= 0 or > 20_000) throw new FormatException("Moyenne invalide.");
-            rows.Add(new JsonObject { ["key"] = key, ["cp"] = count, ["gs"] = average, ["indexedCharacters"] = indexed });
+            if (indexed is not (>= 0 and <= 10_000_000) || averageCp is < 50_000 or > 10_000_000 || averageItemLevel is <= 0 or > 20_000) throw new FormatException("Moyenne invalide.");
+            rows.Add(new JsonObject { ["key"] = key, ["cp"] = averageCp, ["gs"] = averageItemLevel, ["indexedCharacters"] = indexed });
         }
         if (rows.Count != 8) throw new FormatException("Huit classes sont attendues.");
         if (scope == "eu")
@@ -145,7 +145,7 @@ internal sealed class PopulationMetrics : IDisposable
         }
         // Dates must be distinct (a duplicate throws above), with 2 to 400 points, returned in
         // ascending date order.
-        int total = points.Count; if (total is < 2 or > 400) throw new FormatException("Historique insuffisant.");
+        if (points.Count is < 2 or > 400) throw new FormatException("Historique insuffisant.");
         return new JsonArray(points.Select(p => (JsonNode)new JsonObject { ["date"] = p.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ["count"] = p.Value }).ToArray());
     }
 
@@ -186,8 +186,7 @@ internal sealed class PopulationMetrics : IDisposable
             {
                 // A clone keeps callers from changing the cache. With nothing cached, the object
                 // has no checkedAt and is marked stale.
-                var early = current?.DeepClone().AsObject() ?? new JsonObject { ["scope"] = scope, ["stale"] = true };
-                return early;
+                return current?.DeepClone().AsObject() ?? new JsonObject { ["scope"] = scope, ["stale"] = true };
             }
             // Set before fetching, whatever the outcome, so no scope is fetched more than once
             // every 2 minutes, even with force.

@@ -22,9 +22,9 @@ internal static class EntryPoint
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var raw = Array.IndexOf(args, "--port");
+        var portIndex = Array.IndexOf(args, "--port");
         // Without a --port value, 1981 is used.
-        var text = raw < 0 || raw + 1 >= args.Length ? 1981.ToString() : args[raw + 1];
+        var text = portIndex < 0 || portIndex + 1 >= args.Length ? 1981.ToString() : args[portIndex + 1];
         // Only ports 1024 to 65535 are allowed, and 5313 is refused.
         if (!int.TryParse(text, out var port) || port is < 1024 or > 65535 or 5313)
         {

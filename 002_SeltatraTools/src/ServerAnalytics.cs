@@ -108,18 +108,17 @@ internal sealed class ServerAnalytics : IDisposable
             {
                 try
                 {
-                    string text = await File.ReadAllTextAsync(file);
-                    var saved = JsonNode.Parse(text)!.AsObject();
+                    var saved = JsonNode.Parse(await File.ReadAllTextAsync(file))!.AsObject();
                     if (saved["data"] is JsonObject) memory[kind] = saved;
                 }
                 catch (Exception ex) when (ex is JsonException or IOException or InvalidOperationException) { }
             }
             memory.TryGetValue(kind, out var current);
             var last = current?["fetchedAt"]?.GetValue<DateTimeOffset>();
-            var age = kind == "population" ? TimeSpan.FromMinutes(30) : TimeSpan.FromMinutes(10);
+            var maxAge = kind == "population" ? TimeSpan.FromMinutes(30) : TimeSpan.FromMinutes(10);
             // Population refreshes after 30 minutes and dps after 10. Force still waits at least
             // one minute.
-            if (last is null || now - last.Value > age || (force && now - last.Value > TimeSpan.FromMinutes(1)))
+            if (last is null || now - last.Value > maxAge || (force && now - last.Value > TimeSpan.FromMinutes(1)))
             {
                 if (!next.TryGetValue(kind, out var retry) || now >= retry)
                 {
@@ -164,7 +163,7 @@ internal sealed class ServerAnalytics : IDisposable
             var result = current.DeepClone().AsObject();
             // This covers a refresh skipped during the retry wait. The copy is marked stale
             // without changing the cache.
-            if (last is not null && now - last.Value > age && result["fetchedAt"]?.GetValue<DateTimeOffset>() == last) result["stale"] = true;
+            if (last is not null && now - last.Value > maxAge && result["fetchedAt"]?.GetValue<DateTimeOffset>() == last) result["stale"] = true;
             result["checkedAt"] = now;
             return result;
         }

@@ -29,13 +29,13 @@ internal static class UpdateTransfer {
                 if (total <= 0 && resp.Content.Headers.ContentLength > 0) total = resp.Content.Headers.ContentLength.Value;
                 // Without a known total the body is read to its end, which completes the file.
                 remaining = total > 0 ? total - have : long.MaxValue;
-                using Stream http = await resp.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
+                using Stream body = await resp.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
                 using FileStream fs = new(path, have > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true);
                 byte[] buf = new byte[64 << 10];
                 long done = 0;
                 while (done < remaining) {
                     if (stop.IsCancellationRequested) throw new OperationCanceledException(stop);
-                    int n = await http.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, remaining - done)), cts.Token).ConfigureAwait(false);
+                    int n = await body.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, remaining - done)), cts.Token).ConfigureAwait(false);
                     if (n == 0) break;
                     await fs.WriteAsync(buf.AsMemory(0, n), cts.Token).ConfigureAwait(false);
                     done += n; have += n;

@@ -47,21 +47,21 @@ internal sealed class RipLegion : IDisposable
     HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
     foreach (Match entry in Regex.Matches(html, "<li class=\"rk\">(.*?)</li>", RegexOptions.Singleline, TimeSpan.FromSeconds(1)))
     {
-      string built = entry.Groups[1].Value;
-      long Value(string field) => Number(Match(built, "<span class=\"v " + field + "\">([^<]*)").Groups[1].Value);
-      Match link = Match(built, "<a\\b[^>]*href=\"(/fr/eu/nezekan/[^\"]+)\"[^>]*>(.*?)</a>");
+      string entryHtml = entry.Groups[1].Value;
+      long Value(string field) => Number(Match(entryHtml, "<span class=\"v " + field + "\">([^<]*)").Groups[1].Value);
+      Match link = Match(entryHtml, "<a\\b[^>]*href=\"(/fr/eu/nezekan/[^\"]+)\"[^>]*>(.*?)</a>");
       if (!link.Success) throw new FormatException("Un membre ne correspond pas à Nezekan EU.");
       string name = Text(link.Groups[2].Value), path = Uri.UnescapeDataString(System.Net.WebUtility.HtmlDecode(link.Groups[1].Value)["/fr/eu/nezekan/".Length..]).Normalize();
-      string player = Text(Match(built, "<span class=\"sub\">(.*?)</span>").Groups[1].Value);
-      long level = Value("lv"), power = Value("cp"), item = Value("il");
-      Match gain = Match(built, "<span class=\"v gain[^\"]*\">(.*?)</span>");
+      string playerClass = Text(Match(entryHtml, "<span class=\"sub\">(.*?)</span>").Groups[1].Value);
+      long level = Value("lv"), power = Value("cp"), itemLevel = Value("il");
+      Match gain = Match(entryHtml, "<span class=\"v gain[^\"]*\">(.*?)</span>");
       // The displayed name must match the name in the profile link, and names must be unique
       // ignoring case. Any member outside these ranges rejects the whole page.
-      if (name.Length is < 1 or > 64 || name.Any(char.IsControl) || name != path || !names.Add(name) || !Classes.Contains(player) ||
-          level is < 0 or > 100 || power is < 0 or > 1_000_000_000 || item is < 0 or > 100_000)
+      if (name.Length is < 1 or > 64 || name.Any(char.IsControl) || name != path || !names.Add(name) || !Classes.Contains(playerClass) ||
+          level is < 0 or > 100 || power is < 0 or > 1_000_000_000 || itemLevel is < 0 or > 100_000)
         throw new FormatException("Membre RIP non reconnu.");
       // An absent gain, or one shown as an empty value or a dash, is stored as null instead of 0.
-      result.Add(new LegionMember(name, player, (int)level, power, (int)item, !gain.Success || Text(gain.Groups[1].Value) is "" or "—" or "–" or "-" ? null : Number(gain.Groups[1].Value, true)));
+      result.Add(new LegionMember(name, playerClass, (int)level, power, (int)itemLevel, !gain.Success || Text(gain.Groups[1].Value) is "" or "—" or "–" or "-" ? null : Number(gain.Groups[1].Value, true)));
     }
     // If the page lists fewer or more entries than its own member count, the whole list is
     // rejected rather than keeping a partial one.
@@ -92,7 +92,7 @@ internal sealed class RipLegion : IDisposable
             { members = cached.Members; fetchedAt = cached.FetchedAt; }
           }
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or NullReferenceException) { }
+        catch (Exception cacheError) when (cacheError is IOException or UnauthorizedAccessException or JsonException or NullReferenceException) { }
       }
       // Automatic reads wait for nextAttempt; a manual refresh may bypass it only once
       // nextManualAttempt has passed. Otherwise the current snapshot is returned without any
@@ -180,7 +180,7 @@ internal sealed class RoutineStore
       // fails, the in-memory values stay unchanged.
       var copy = values.ToDictionary(s => s.Key, s => new Dictionary<string, RoutineValue>(s.Value));
       if (!copy.TryGetValue(scope, out var bucket)) copy[scope] = bucket = [];
-      bucket[id] = new((int)count, (time ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds());
+      bucket[id] = new(count, (time ?? DateTimeOffset.UtcNow).ToUnixTimeMilliseconds());
       string temporary = path + ".tmp"; File.WriteAllText(temporary, JsonSerializer.Serialize(copy)); File.Move(temporary, path, true); values = copy;
     }
   }

@@ -23,17 +23,17 @@ internal sealed class EuropeStatus
         // The disk cache is read only before this instance has a reading of its own; a cached
         // reading always starts stale, and an unreadable file is ignored.
         if (snapshot.FetchedAt is null && cache is not null && File.Exists(cache))
-        { try { snapshot = (JsonSerializer.Deserialize<EuropeSnapshot>(File.ReadAllText(cache), new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? snapshot) with { Stale = true }; } catch (Exception cached) when (cached is IOException or JsonException) { } }
+        { try { snapshot = (JsonSerializer.Deserialize<EuropeSnapshot>(File.ReadAllText(cache), new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? snapshot) with { Stale = true }; } catch (Exception readError) when (readError is IOException or JsonException) { } }
         if (!force && now < next) return WithAge(snapshot, now);
         // The next slot is set before fetching, so a failed fetch also waits 60 s unless forced.
         next = now.AddSeconds(60);
         try { using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(12)); snapshot = Parse(await HomeNews.ReadPublicAsync(http, Feed, timeout.Token), now); }
-        catch (Exception problem) when (Error(problem))
+        catch (Exception problem) when (FetchError(problem))
         {
             // The HTML page is tried only when the feed fails with an error Error accepts; if it
             // fails too, the previous data is kept, marked stale, with both causes.
             try { using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(12)); snapshot = ParseHtml(Encoding.UTF8.GetString((await HomeNews.ReadPublicAsync(http, Source + "&view=balance", timeout.Token)).Span), now); }
-            catch (Exception fallback) when (Error(fallback)) { snapshot = snapshot with { Stale = true, Error = "Relevé Europe indisponible : " + Describe(problem) + " ; secours : " + Describe(fallback) + ". Utilisez Actualiser pour réessayer." }; }
+            catch (Exception fallback) when (FetchError(fallback)) { snapshot = snapshot with { Stale = true, Error = "Relevé Europe indisponible : " + Describe(problem) + " ; secours : " + Describe(fallback) + ". Utilisez Actualiser pour réessayer." }; }
         }
         snapshot = WithAge(snapshot, now);
         // Only fresh readings are saved, through a temporary file then a move, so a broken write
@@ -52,7 +52,7 @@ internal sealed class EuropeStatus
     /// <summary>
     /// Only these exceptions lead to the fallback; any other escapes ReadAsync.
     /// </summary>
-    private static bool Error(Exception ex) => ex is HttpRequestException or IOException or OperationCanceledException or JsonException or FormatException or
+    private static bool FetchError(Exception ex) => ex is HttpRequestException or IOException or OperationCanceledException or JsonException or FormatException or
         InvalidOperationException or KeyNotFoundException or IndexOutOfRangeException or ArgumentException or RegexMatchTimeoutException;
     /// <summary>
     /// Marks stale when lastChecked is over 3 minutes old: checked at 10:00, now 10:03:01 gives
@@ -83,8 +83,8 @@ internal sealed class EuropeStatus
             if (node.ValueKind != JsonValueKind.Object || !node.TryGetProperty("data", out JsonElement data) || data.ValueKind != JsonValueKind.Array
                 || data.GetArrayLength() == 0 || data[0].ValueKind != JsonValueKind.Object || !data[0].TryGetProperty("payload", out _)) continue;
             // payload holds an index into data; the string there is the encoded reading.
-            JsonElement root = data[0], payloadIndex = data[root.GetProperty("payload").GetInt32()];
-            JsonElement value = Decode(payloadIndex.GetString()!); JsonElement? balance = null;
+            JsonElement root = data[0], encodedPayload = data[root.GetProperty("payload").GetInt32()];
+            JsonElement value = Decode(encodedPayload.GetString()!); JsonElement? balance = null;
             // Balance is optional; an index past the end throws IndexOutOfRangeException, which
             // triggers the fallback.
             if (root.TryGetProperty("balance", out JsonElement balanceIndex) && balanceIndex.TryGetInt32(out int index) && index >= 0 && data[index].ValueKind == JsonValueKind.String)
@@ -109,8 +109,8 @@ internal sealed class EuropeStatus
     {
         // Single requires exactly one EU region, otherwise InvalidOperationException.
         JsonElement region = data.GetProperty("regions").EnumerateArray().Single(r => r.GetProperty("code").GetString() == "EU").Clone();
-        JsonElement servers = region.GetProperty("servers"); int count = servers.GetArrayLength();
-        if (count is < 1 or > 100) throw new FormatException("Liste Europe invalide.");
+        JsonElement servers = region.GetProperty("servers");
+        if (servers.GetArrayLength() is < 1 or > 100) throw new FormatException("Liste Europe invalide.");
         foreach (JsonElement server in servers.EnumerateArray())
         {
             // Ids must lie in 1000–2999 and names in 1–79 characters.

@@ -12,8 +12,8 @@ using Seltatra.Tools;
 
 if (args.Length == 2 && args[0] == "--apply-update")
     return UpdateInstaller.Apply(args[1]);
-var raw = Array.IndexOf(args, "--port");
-var text = raw < 0 || raw + 1 >= args.Length ? 1981.ToString() : args[raw + 1];
+var portIndex = Array.IndexOf(args, "--port");
+var text = portIndex < 0 || portIndex + 1 >= args.Length ? 1981.ToString() : args[portIndex + 1];
 if (!int.TryParse(text, out var port) || port is < 1024 or > 65535 or 5313)
 {
     Console.Error.WriteLine("Le port demandé est invalide.");
