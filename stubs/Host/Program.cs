@@ -1,5 +1,5 @@
 // Stands in for the Windows tray shell (EntryPoint in Program.cs and TrayApplication in
-// Program.3.cs), which cannot run on these machines: the same first line for --apply-update, the
+// TrayApplication.cs), which cannot run on these machines: the same first line for --apply-update, the
 // same port rule, then ToolsRuntime.RunAsync with its token cancelled on Ctrl+C and its onReady
 // and onError printed instead of shown in the tray. It also stands in for the capture driver,
 // which these machines lack: with --replay FILE it hands the file's packets to the running
