@@ -511,9 +511,9 @@ sealed partial class CombatStore : IDisposable
             if (flow != connection || !PositionMessages.IsWorldPosition(fix.X, fix.Y, fix.Z)) return;
             // Out-of-order fixes older than the stored one are dropped.
             if (positions.TryGetValue(fix.EntityId, out var previous) && previous.At > at) return;
-            // At IdleMs (10000) tracked entities, a new entity clears the whole map instead of
+            // At 10000 tracked entities, a new entity clears the whole map instead of
             // evicting one.
-            if (positions.Count >= IdleMs && !positions.ContainsKey(fix.EntityId))
+            if (positions.Count >= 10000 && !positions.ContainsKey(fix.EntityId))
                 positions.Clear();
             positions[fix.EntityId] = (at, fix);
             CapturePosition(fix.EntityId, at);
@@ -734,7 +734,7 @@ sealed partial class CombatStore : IDisposable
         if (sourceOffset >= 0 && sourceOffset < b.Length && CombatProtocol.Id(b, ref sourceOffset, out var source) &&
             source != actor)
             owner = source;
-        if (npcs.Count >= IdleMs)
+        if (npcs.Count >= 10000)
         {
             npcs.Clear();
             pendingSummons.Clear();
